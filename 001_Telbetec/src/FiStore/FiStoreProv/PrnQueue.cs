@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.Threading;
+
+using PrintChannel;
+
+namespace Telbetec.FiStore.FiStoreProv
+{
+	/// <summary>
+	/// Holds printer port events in arrival order until the waiting thread takes them.
+	/// </summary>
+	sealed class PrnQueue: EventQueue, IPrintChannelNote
+	{
+		List<ComPortEventType> m_EventList;
+		
+		public PrnQueue(EventWaitHandle f_NotifyEvent): base(f_NotifyEvent)
+		{
+			m_EventList = new List<ComPortEventType>(25);
+		}
+		
+		public int RequestCount
+		{
+			get { return m_EventList.Count; }
+		}
+		
+		/// <summary>
+		/// Reading this property removes the event it returns, and it throws when the list is
+		/// empty; check RequestCount first.
+		/// </summary>
+		public ComPortEventType FirstRequest
+		{
+			get
+			{
+				ComPortEventType cmdInx = m_EventList[0];
+				m_EventList.RemoveAt(0);
+				return cmdInx;
+			}
+		}
+		
+		//IPrintChannelNote implementation
+		int IPrintChannelNote.NotifyComPortEvent(ComPortEventType Event)
+		{
+			m_EventList.Add(Event);
+			// Returns 0 if the wait handle was signalled, otherwise 1.
+			return (NotifyEvent())?0: 1;
+		}
+	}
+}

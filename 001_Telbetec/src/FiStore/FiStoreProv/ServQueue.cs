@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+
+using Telbetec.FiStore.FiStoreProv;
+
+namespace Telbetec.FiStore.FiStoreProv
+{
+    /// <summary>
+    /// Unsynchronised FIFO of channel events; producers and the consumer must not touch it
+    /// concurrently.
+    /// </summary>
+    internal class ServQueue : EventQueue, IRemPosNote
+    {
+        struct EventIdent
+        {
+            internal ChanEventType  EventType;
+            internal object         EventServicePoint;
+        }
+        
+        private List<EventIdent> m_EventList;
+
+        public ServQueue(System.Threading.EventWaitHandle f_NotifyEvent)
+            : base(f_NotifyEvent)
+        {
+            m_EventList = new List<EventIdent>(128);
+        }
+
+        public int RequestCount
+        {
+            get { return m_EventList.Count; }
+        }
+
+        /// <summary>
+        /// Throws when empty, so callers check RequestCount first.
+        /// </summary>
+        public void GetFirstRequest(out ChanEventType f_Event, out object f_ServicePoint)
+        {
+             f_Event = m_EventList[0].EventType;
+             f_ServicePoint = m_EventList[0].EventServicePoint;
+             m_EventList.RemoveAt(0);
+
+        }
+        
+        /// <summary>
+        /// The event is queued even when no handle exists; 1 only means nobody was signalled.
+        /// </summary>
+        int IRemPosNote.NotifyEvent(ChanEventType Event, object ServicePoint)
+        {
+            EventIdent event1 = new EventIdent();
+            event1.EventType = Event;
+            event1.EventServicePoint = ServicePoint;
+            m_EventList.Add(event1);
+            if (base.NotifyEvent())
+                return 0;
+            return 1;
+
+        }
+    }
+}
