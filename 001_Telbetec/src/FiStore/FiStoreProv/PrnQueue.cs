@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 
-using PrintChannel;
+using Telbetec.FiStore.PrinterChannel;
 
 namespace Telbetec.FiStore.FiStoreProv
 {

@@ -278,9 +278,9 @@ namespace Telbetec.FiStore.FiStoreProv
                                      eFiStoreExceptOperation.ProcessingRequest);
         
         case DeviceCode.Controller:    
-          // Relies on enum order: every code from Printer_Error upward is a printer code and is
+          // Relies on enum order: every code from FiscalPrinterCmdStart upward is a printer code and is
           // rejected for the controller.
-          if (f_ReqCode >= ReqRspCode.Printer_Error) throw new FiStoreException(eFiStoreExceptErr.User_CommandNotAllowed, f_ReqCode,
+          if (f_ReqCode >= ReqRspCode.FiscalPrinterCmdStart) throw new FiStoreException(eFiStoreExceptErr.User_CommandNotAllowed, f_ReqCode,
                                       f_DevCode, eFiStoreExceptOperation.ProcessingRequest);
 
           if (f_ReqCode == ReqRspCode.None) throw new FiStoreException(eFiStoreExceptErr.User_UnknownCommand, f_ReqCode, f_DevCode,
@@ -364,7 +364,7 @@ namespace Telbetec.FiStore.FiStoreProv
     // Service loop thread
     private void DoControllerRequest(ReqRspCode f_ReqCode, XmlNodeList f_NodeList, ServiceStatus f_ServiceStatus, DeviceCode f_DevCode)
     {
-      if (f_ReqCode >= ReqRspCode.Printer_Error) throw new FiStoreException(eFiStoreExceptErr.User_CommandNotAllowed, f_ReqCode,
+      if (f_ReqCode >= ReqRspCode.FiscalPrinterCmdStart) throw new FiStoreException(eFiStoreExceptErr.User_CommandNotAllowed, f_ReqCode,
                                       f_DevCode, eFiStoreExceptOperation.ProcessingRequest);
       switch (f_ReqCode)
       {
@@ -453,9 +453,9 @@ namespace Telbetec.FiStore.FiStoreProv
     // Service loop thread
     private void DoPrinterRequest(ReqRspCode f_ReqCode, XmlNodeList f_NodeList, DeviceCode f_Device, ServiceStatus f_ServiceStatus)
     {               
-      // Relies on enum order: only codes from Printer_Status1 through Slip_Insert may be forwarded
+      // Relies on enum order: only codes from ResetPrinter through LastPrinterRequest may be forwarded
       // to the printer.
-      if (f_ReqCode < ReqRspCode.Printer_Status1 || f_ReqCode > ReqRspCode.Slip_Insert)
+      if (f_ReqCode < ReqRspCode.ResetPrinter || f_ReqCode > ReqRspCode.LastPrinterRequest)
       {
         throw new FiStoreException(eFiStoreExceptErr.User_CommandNotAllowed, f_ReqCode,
                                    f_Device, eFiStoreExceptOperation.ProcessingRequest);
@@ -617,14 +617,14 @@ namespace Telbetec.FiStore.FiStoreProv
           evt = m_PrnQueue.FirstRequest;
           switch (evt)
           {
-            case ComPortEventType.DataReceived:
+            case ComPortEventType.OutputCompleted:
               readResponse = true;
               break;
 
             case ComPortEventType.WakeThread:
               break;
 
-            case ComPortEventType.NotifyConnectError:
+            case ComPortEventType.OutputTimeOut:
               
               FiStoreException errExc;
               if (!(m_PrinterChannel is System.IO.IOException))
@@ -679,7 +679,7 @@ namespace Telbetec.FiStore.FiStoreProv
         // Receive Responses
         string strResp;
         PrintChannelExcept readStat = m_PrinterChannel.Read(out strResp);
-        if (readStat == PrintChannelExcept.Ok)
+        if (readStat == PrintChannelExcept.Success)
         {
           m_FPrn.SetResponseFromEcr(strResp);
         }
@@ -721,10 +721,10 @@ namespace Telbetec.FiStore.FiStoreProv
       // error or the released notice, the printer is marked failed, and the claim is broken.
       switch (printChanellState)
       {
-        case PrintChannelExcept.Ok:
+        case PrintChannelExcept.Success:
           return true;
     
-        case PrintChannelExcept.IOError:
+        case PrintChannelExcept.WriteError:
           // close all
           m_PrinterChannel.Close();
           // error
@@ -745,7 +745,7 @@ namespace Telbetec.FiStore.FiStoreProv
           ServiceStatus.ConnectionBroken();
           return false;
 
-        case PrintChannelExcept.AbortReadLoop:
+        case PrintChannelExcept.TreadNotStarted:
           // close all
           m_PrinterChannel.Close();
           // error
@@ -766,7 +766,7 @@ namespace Telbetec.FiStore.FiStoreProv
           ServiceStatus.ConnectionBroken();
           return false;
 
-        case PrintChannelExcept.BrokenConnection:
+        case PrintChannelExcept.PortAlreadyClosed:
           // close all
           m_PrinterChannel.Close();
           // error
@@ -787,7 +787,7 @@ namespace Telbetec.FiStore.FiStoreProv
           ServiceStatus.ConnectionBroken();
           return false;
 
-        case PrintChannelExcept.OpenError:
+        case PrintChannelExcept.PortNotOpened:
           // close all
           m_PrinterChannel.Close();
           // error
@@ -808,7 +808,7 @@ namespace Telbetec.FiStore.FiStoreProv
           ServiceStatus.ConnectionBroken();
           return false;
 
-        case PrintChannelExcept.AlreadyOpened:
+        case PrintChannelExcept.PortAlreadyOpened:
           // close all
           m_PrinterChannel.Close();
           // error
@@ -955,15 +955,15 @@ namespace Telbetec.FiStore.FiStoreProv
           PrintChannelExcept pse = m_PrinterChannel.Open(m_PortName);
           switch (pse)
           {
-            case PrintChannelExcept.IOError:
+            case PrintChannelExcept.WriteError:
               throw new FiStoreException(eFiStoreExceptErr.PrinterPortIOerror, m_FPrn,
                                          eFiStoreExceptOperation.OpenComPort, m_PrinterChannel.LastException);
 
-            case PrintChannelExcept.AbortReadLoop:
+            case PrintChannelExcept.TreadNotStarted:
               throw new FiStoreException(eFiStoreExceptErr.PrinterReadLoopFailed, m_FPrn,
                                          eFiStoreExceptOperation.OpenComPort, m_PrinterChannel.LastException);
 
-            case PrintChannelExcept.BrokenConnection:
+            case PrintChannelExcept.PortAlreadyClosed:
               throw new FiStoreException(eFiStoreExceptErr.PrinterBrokenConnection, m_FPrn,
                                          eFiStoreExceptOperation.OpenComPort, m_PrinterChannel.LastException);
 
@@ -971,7 +971,7 @@ namespace Telbetec.FiStore.FiStoreProv
               throw new FiStoreException(eFiStoreExceptErr.PrinterConnectError, ReqRspCode.Claim,
                                          f_DeviceType, eFiStoreExceptOperation.OpenComPort, m_PrinterChannel.LastException);
 
-            case PrintChannelExcept.Ok:
+            case PrintChannelExcept.Success:
               break;
           }
         }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 
+using Telbetec.FiStore.FiServ;
 using Telbetec.FiStore.FiStoreProv;
 
 namespace Telbetec.FiStore.FiStoreProv

@@ -32,17 +32,17 @@ namespace Telbetec.FiStore.FiStoreProv
 			{
 				int nIndex;
 
-				if (cfgFile.OpenFile("Defs\\ResponseXml") != CConfigFile.eRetval.Ok ||
+				if (cfgFile.OpenFile("Defs\\ResponseXml") != eFileRetVal.AllOk ||
 					!cfgFile.ReadWholeStr(out XmlRspTemplate))
                 {
-                    throw new FiStoreException(eFiStoreExceptErr.Prog_DefFileFault, null, eFiStoreExceptOperation.InternalDef, "ResponseXml");
+                    throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_DefinitionNotFound, null, eFiStoreExceptOperation.InternalDef, "ResponseXml");
                 }
                 cfgFile.Close();
 
-				if (cfgFile.OpenFile("Defs\\StateResponse") != CConfigFile.eRetval.Ok ||
+				if (cfgFile.OpenFile("Defs\\StateResponse") != eFileRetVal.AllOk ||
 					!cfgFile.ReadWholeArray(out m_StateRspTemplate))
                 {
-					throw new FiStoreException(eFiStoreExceptErr.Prog_DefFileFault, null, eFiStoreExceptOperation.InternalDef, "StateResponse");
+					throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_DefinitionNotFound, null, eFiStoreExceptOperation.InternalDef, "StateResponse");
                 }
 				// Template lines store line breaks and tabs as the two-character escapes "\n" and
 				// "\t", which are turned into real characters here. Lines are indexed by
@@ -53,20 +53,20 @@ namespace Telbetec.FiStore.FiStoreProv
 				}
 				cfgFile.Close();
 
-				if (cfgFile.OpenFile("Defs\\GetGrantedResponse") != CConfigFile.eRetval.Ok ||
+				if (cfgFile.OpenFile("Defs\\GetGrantedResponse") != eFileRetVal.AllOk ||
 					!cfgFile.ReadWholeStr(out XmlGrantedVal))
                 {
-                    throw new FiStoreException(eFiStoreExceptErr.Prog_DefFileFault, null, eFiStoreExceptOperation.InternalDef, "GetGrantedResponse");
+                    throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_DefinitionNotFound, null, eFiStoreExceptOperation.InternalDef, "GetGrantedResponse");
                 }
                 cfgFile.Close();
 
-				if (cfgFile.OpenFile("Defs\\GetVersionInfoResponse") == CConfigFile.eRetval.Ok)
+				if (cfgFile.OpenFile("Defs\\GetVersionInfoResponse") == eFileRetVal.AllOk)
 				{
 					cfgFile.ReadWholeStr(out XmlVersionInfo);
 				}
 				cfgFile.Close();
 
-				if (cfgFile.OpenFile("Defs\\ErrorList") == CConfigFile.eRetval.Ok)
+				if (cfgFile.OpenFile("Defs\\ErrorList") == eFileRetVal.AllOk)
 				{
 					cfgFile.ReadWholeArray(out m_ErrorDescList);
 				}
@@ -285,7 +285,7 @@ namespace Telbetec.FiStore.FiStoreProv
 		internal static string GetVersionInfo()
 		{
 			CConfigFile fileCert = new CConfigFile();
-			if (fileCert.OpenFile("#") != CConfigFile.eRetval.Ok)
+			if (fileCert.OpenFile("#") != eFileRetVal.AllOk)
 				return null;
 
 			string[] certLines;

@@ -99,7 +99,7 @@ namespace Telbetec.FiStore.FiStoreProv
 			CConfigFile cfg = new CConfigFile();
 			try
 			{
-				if (cfg.OpenFile("Defs\\SchemaDefinition") == CConfigFile.eRetval.Ok)
+				if (cfg.OpenFile("Defs\\SchemaDefinition") == eFileRetVal.AllOk)
 				{
 					string[] lineItems;
 					cfg.ReadWholeArray(out lineItems);
@@ -175,7 +175,7 @@ namespace Telbetec.FiStore.FiStoreProv
 			{
 				using (CConfigFile cfg = new CConfigFile())
 				{
-					if (cfg.OpenFile(@"Defs\" + s_SchemaFileNamesList[f_nPosition]) == CConfigFile.eRetval.Ok)
+					if (cfg.OpenFile(@"Defs\" + s_SchemaFileNamesList[f_nPosition]) == eFileRetVal.AllOk)
 						cfg.ReadWholeStr(out s_SchemaStrList[f_nPosition]);
 					cfg.Close();
 
@@ -359,7 +359,7 @@ namespace Telbetec.FiStore.FiStoreProv
             {
                 return xmlDoc;
             }
-			throw new FiStoreException(eFiStoreExceptErr.User_XmlSchemaError, null, eFiStoreExceptOperation.ProcessingXml, validator.Message, validator.ErrorCount.ToString(), validator.WarningCount.ToString());
+			throw new FiStoreException(eFiStoreExceptErr.User_SchemaError, null, eFiStoreExceptOperation.ProcessingXml, validator.Message, validator.ErrorCount.ToString(), validator.WarningCount.ToString());
 		}
 	}
 }

@@ -40,6 +40,9 @@ namespace Telbetec.FiStore.FiStoreProv
 		User_NullRequestNodesList = 2110,
 		
 		User_NoRequestNode = 2111, //<NoRequestNode operation="%i1">%s2</NoRequestNode>
+		User_ReqNameNotRecognized = 2112, // a request node names another command
+		XmlParse = 2113, // the request is not well-formed XML
+		User_RequestParamNameUnknown = 2114, // the root element is not Request
 		
 		/// 22xx Declared errors - %s means explanation of error declared error, %i1 means integer constant declared in code
 		User_UnknownDevice = 2201, //<UnknownDevice device="%i1">%s2</UnknownDevice>
@@ -61,6 +64,11 @@ namespace Telbetec.FiStore.FiStoreProv
 		User_InvalidChar = 2207, // <InvalidChar device="%i" command="%i" tag="%s">%s</InvalidChar>
 		InputParamProcessingError = 2208, //input parameters error
 		User_InvalidDescription = 2209, //<InvalidDescription device="%i1" command="%i2">%s3</InvalidDescription>
+		InvalidInputData = 2210, // a request value cannot be read as the number it must be
+		FSE_STX_CANNOT_TRANSFORM = 2211, // a request value cannot be transformed for the printer
+		TransformXmlValueError = 2212, // a date or time value cannot be transformed
+		WrongValue = 2213, // a raw data value cannot be transformed
+		User_InvalidParameterValue = 2214, // a parameter is out of its range
 		User_NotConnected = 2301, //<NotConeected>%s</NotConeected>
 		User_CmdNotAlwd_Claimed = 2302, //<CommandNotAllowed1 device="%i" command="%i">%s</CommandNotAllowed1>
 		
@@ -94,6 +102,7 @@ namespace Telbetec.FiStore.FiStoreProv
 		FP_Rsp_WrongErrCode = 3204, //<FpInvalidResponseErrCode device="%i1" command="%i2" rspEvidence="%i3"rspExpectedErrCode="%i4">%s5</FpInvalidResponseErrCode> -%s5: - message
 		FP_Rsp_LowDataCnt = 3205, //<FpInvalidResponseLowDataCount device="%i1" command="%i2" rspEvidence="%i3"rspExpectedCount="%i4">%s5</FpInvalidResponseLowDataCount> -%s5: - message
 		FP_Rsp_HighDataCnt = 3206, //<FpInvalidResponseHighDataCount device="%i1" command="%i2" rspEvidence="%i3"rspExpectedCount="%i4">%s5</FpInvalidResponseHighDataCount> -%s5: - message
+		BadRspDataCount = 3207, // the reply carries another number of values than its definition
 		
 		CreateReqRspErr = 9001, //FiStoreProv.dll internal errors logged - CreateReqRspOrigin,
 		CreateReqErr = 9002, //error during create request
@@ -108,6 +117,7 @@ namespace Telbetec.FiStore.FiStoreProv
 		ProcessRspGrp = 9006, //managed
 		
 		CreateXmlResponse = 9007,
+		Unexpected = 9008, // any other exception
 		
 		InvalidState_NoReplyReceived = 9101,
 		InvalidState_NoMoreCommands = 9102, //<NoMoreCommand responsedExecutives="0">Some commands missing</NoMoreCommand>
@@ -123,6 +133,10 @@ namespace Telbetec.FiStore.FiStoreProv
 		InvalidCfg_UnknownReqType = 9202,
 		InvalidCfg_UnknownChildReqType = 9203,
 		InvalidCfg_DefinitionNotFound = 9204,
+		InvalidReqDescriptor = 9205, // a child descriptor names no request code
+		InvalidConfigValue = 9206,
+		ValueNotDefined = 9207,
+		FSE_STX_TRANSF_UNSUPP_TYPE2 = 9208, // a transform type that is not supported
 		//the device request is in the protocol, but it is not present in DeviceConfig
 		
 		NullArgumentRequest = 9301,
@@ -133,12 +147,17 @@ namespace Telbetec.FiStore.FiStoreProv
 		NoClassDescriptor = 9304,
 		
 		ArgumentOutOfRange = 9305,
+		InvalidArgument = 9306,
+		Internal_InvalidParam = 9307,
 		
 		//XML encapsulation problems
 		InvalidEncapsuleName = 9401, //the name is <Encapsule=...> is too long (max is 32 characters)
 		InvalidEncapsuleMoreNodes = 9402, //more encapsulating nodes are in processing commands
 		InvalidEncapsuleNoNode = 9403, //no encapsuling node
 		NotDefinedInnerNodeName = 9404, // an encapsulated node does not have a node name
+		InvalidEncapsule = 9405, // a child is not the encapsulating node
+		InvalidChildNode = 9406, // a child node that the group does not define
+		InvalidXmlRequest = 9407, // the request node is not the one the item was made for
 		
 		// 95xx
 		RetailerAddError = 9501, //unexpected result from AddNewCommand
@@ -180,6 +199,34 @@ namespace Telbetec.FiStore.FiStoreProv
 		CreateGrp = 123, //123
 		TxtRsp = 124, //124
 		Abort = 125, // 125
-		Dispose = 126 // 126
+		Dispose = 126, // 126
+		CheckRequestXmlElement = 127,
+		CreateGrpChildItem = 128,
+		DecodeErrReport = 129,
+		FSEO_PROVIDER_TRANSFORM = 130,
+		InternalDef = 131,
+		TransformXmlValue = 132
+	}
+
+	/// <summary>
+	/// Fields of a line of Defs\MyErrorTexts, in their order.
+	/// </summary>
+	internal enum eErrCompPlace
+	{
+		ErrCode = 0,
+		ReqCode = 1,
+		DeviceCode = 2,
+		Operation = 3,
+		Name = 4,
+		Message = 5
+	}
+
+	/// <summary>
+	/// Fields of a line of Defs\MyErrorFunctions: the operation's enum name and its text.
+	/// </summary>
+	internal enum eOperationList
+	{
+		Enum = 0,
+		Text = 1
 	}
 }

@@ -11,7 +11,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
   /// IRspItem implementer, it will not be inherited from IRspItem!!
   /// </summary>
   [DebuggerDisplay("ErrRspItem: Exception ({m_ErrorException.Message})")]
-  internal class ErrRspItem : SimpleRspItem, Telbetec.FiStore.FiStoreProv.RequestResponses.IRspItem
+  internal class ErrRspItem : SimpleRspItem, Telbetec.FiStore.FiStoreProv.IRspItem
   {
     System.Exception m_ErrorException;
 
@@ -145,7 +145,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       CConfigFile ConfigFile = new CConfigFile();
       try
       {
-        if (ConfigFile.OpenFile(f_FileName) !=  eCONFIG_ERROR_CODE.cfg_ERR_SUCCESS)
+        if (ConfigFile.OpenFile(f_FileName) !=  eFileRetVal.AllOk)
           return;
 
         string[] sConfigData;
@@ -199,7 +199,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
   /// IRspItem implementer, it will not be inherited from IRspItem!!
   /// </summary>
   [DebuggerDisplay("SimpleDataRspItem: Type = {RspCode}")]
-  internal class SimpleDataRspItem : ConfigurableRspItem, Telbetec.FiStore.FiStoreProv.RequestResponses.IRspItem, DataDefinedTransform.IDataSrc
+  internal class SimpleDataRspItem : ConfigurableRspItem, Telbetec.FiStore.FiStoreProv.IRspItem, DataDefinedTransform.IDataSrc
   {
     protected string             m_RootValue;
     protected string[]           m_AttrNames;

@@ -2,8 +2,7 @@ using System;
 using System.Xml;
 using System.Text;
 using System.Diagnostics;
-using PrintChannel;
-using Telbetec.Log;
+using Telbetec.FiStore.PrinterChannel;
 using Telbetec.Utils;
 
 namespace Telbetec.FiStore.FiStoreProv.RequestResponses
@@ -536,7 +535,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                 throw new FiStoreException(
                     eFiStoreExceptErr.InvalidXmlRequest,
                     m_Code,
-                    DeviceCode.FiscalPrinterDevice,
+                    DeviceCode.FiscalPrinter,
                     eFiStoreExceptOperation.CheckRequestXmlElement,
                     f_Node.Name, m_RootXmlName);
             ProcessRootNode(f_Node, f_Retailer);

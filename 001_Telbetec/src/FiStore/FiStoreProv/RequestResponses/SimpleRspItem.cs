@@ -53,13 +53,13 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       string[] saData = f_Message.Split(c_ItemSeparator);
 
       // Fewer than three fields cannot hold name, type and error code.
-      if (saData.Length < 3) ThrowResponseError(eFiStoreExceptErr.MsgShort, saData.Length.ToString());
+      if (saData.Length < 3) ThrowResponseError(eFiStoreExceptErr.FP_Rsp_NotMinDataCnt, saData.Length.ToString());
 
       if (!saData[0].Equals(m_PrnCmdName))
-                ThrowResponseError(eFiStoreExceptErr.WrongRspCommandName, saData[0]);
+                ThrowResponseError(eFiStoreExceptErr.FP_Rsp_WrongRspCmd, saData[0]);
 
       if (!saData[1].Equals(c_FiscalPrnResp))
-                ThrowResponseError(eFiStoreExceptErr.WrongRspType, saData[1]);
+                ThrowResponseError(eFiStoreExceptErr.FP_Rsp_WrongRSPstr, saData[1]);
 
       try
       {
@@ -67,7 +67,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       }
       catch
       {
-        ThrowResponseError(eFiStoreExceptErr.BadErrorNumber, saData[2]);
+        ThrowResponseError(eFiStoreExceptErr.FP_Rsp_WrongErrCode, saData[2]);
       }
 
       // Data fields start at index 3; subclasses get the whole array with that start offset.

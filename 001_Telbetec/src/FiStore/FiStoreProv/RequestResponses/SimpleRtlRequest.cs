@@ -49,7 +49,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
 		public virtual IReqItem GetRequestItem(int f_nIndex)
 		{
 			if (f_nIndex < 0 || m_ReqItems == null || f_nIndex >= m_ReqItems.Count)
-				throw new FiStoreException(eFiStoreExceptErr.User_InvalidParameterValue, null, eFiStoreExceptOperation.GetRequestItem, "nIndex", f_nIndex.ToString());
+				throw new FiStoreException(eFiStoreExceptErr.User_InvalidParameterValue, null, eFiStoreExceptOperation.GetReqItem, "nIndex", f_nIndex.ToString());
 
 			return m_ReqItems[f_nIndex];
 		}

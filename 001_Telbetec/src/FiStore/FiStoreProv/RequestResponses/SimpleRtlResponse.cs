@@ -95,7 +95,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
 			// Out-of-range or negative indexes throw rather than returning null.
 			if (f_nIndex < 0 || m_RspItems == null || f_nIndex >= m_RspItems.Count) {
 				throw new FiStoreException(eFiStoreExceptErr.Internal_InvalidParam, (FiscalPrinterStatus)null,
-					eFiStoreExceptOperation.GetResItem, "nIndex", f_nIndex.ToString());
+					eFiStoreExceptOperation.GetRspItem, "nIndex", f_nIndex.ToString());
 			}
 			return m_RspItems[f_nIndex];
 		}

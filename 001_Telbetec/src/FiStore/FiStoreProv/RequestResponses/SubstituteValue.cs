@@ -30,7 +30,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
             CConfigFile fileCfg = new CConfigFile();
             try
             {
-                int nRet = fileCfg.OpenFile("Subst\\" + f_FileName);
+                int nRet = (int)fileCfg.OpenFile("Subst\\" + f_FileName);
                 // If the file cannot be opened both arrays stay null and every lookup returns
                 // null.
                 if (nRet != 0)

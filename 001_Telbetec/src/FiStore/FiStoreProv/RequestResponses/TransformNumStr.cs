@@ -40,7 +40,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
             {
                 if (ch < 0x20)
                     throw new FiStoreException(
-                        eFiStoreExceptErr.FSE_STX_ILLEGAL_CHAR,
+                        eFiStoreExceptErr.User_InvalidChar,
                         null,
                         eFiStoreExceptOperation.FSEO_PROVIDER_TRANSFORM,
                         ((int)ch).ToString(), f_XmlElementName);
@@ -93,7 +93,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                             char[] chNBS = new char[] { '\u00A0' };  // č.32 mezera, č.160 non-breaking space
                             if(string.IsNullOrEmpty(strValue.Trim().Trim(chNBS)))
                                 throw new FiStoreException(
-                                    eFiStoreExceptErr.FSE_STX_DESC_ONLY_SPACE,
+                                    eFiStoreExceptErr.User_InvalidDescription,
                                     null,
                                     eFiStoreExceptOperation.FSEO_PROVIDER_TRANSFORM,
                                     f_XmlElementName, "TransformDescStr");
