@@ -28,9 +28,15 @@ namespace Telbetec.FiStore.Tests
         public FiscalPrinter Printer { get; }
         public ReqRspController Controller { get; private set; }
 
+        /// <summary>A port name no other test uses.</summary>
+        public static string NewPort()
+        {
+            return "COM" + Interlocked.Increment(ref s_nPort);
+        }
+
         public TestHost()
         {
-            string port = "COM" + Interlocked.Increment(ref s_nPort);
+            string port = NewPort();
             Printer = new FiscalPrinter(port);
             Controller = new ReqRspController(this, port);
         }

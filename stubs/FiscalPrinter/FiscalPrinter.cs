@@ -86,6 +86,13 @@ namespace Telbetec.Stubs
             return Received;
         }
 
+        /// <summary>Writes raw text to the port, as the printer's own output.</summary>
+        public void Send(string f_Raw)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(f_Raw);
+            write(m_Master, bytes, bytes.Length);
+        }
+
         private void ReadLoop()
         {
             byte[] buffer = new byte[4096];

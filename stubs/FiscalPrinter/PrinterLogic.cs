@@ -171,7 +171,7 @@ namespace Telbetec.Stubs
             {
                 case "Claim":
                     m_bClaimed = true;
-                    m_Log.Add("Claim\t" + Stamp());
+                    m_Log.Add("Claim\t" + Stamp() + "\t");
                     return Ok;
                 case "Release":
                     m_bClaimed = false;
@@ -326,6 +326,8 @@ namespace Telbetec.Stubs
                 case "SetHeader":
                 case "SetTrailer":
                 case "SetPaymentTypes":
+                    // The printer has eight payment types.
+                    if (f_Cmd == "SetPaymentTypes" && int.Parse(v[0]) > 8) return NotFound;
                     int.Parse(v[0]);
                     return Store(f_Cmd.Substring(3) + v[0], v[1]);
                 case "GetHeaderLines":
@@ -374,11 +376,13 @@ namespace Telbetec.Stubs
                     return Ok;
                 case "GetData":
                 case "GetCounter":
-                    // 1 receipt number, 2 day report number, 3 receipts today
-                    int[] counters = { m_ReceiptNo, m_ZNumber, m_DayReceipts };
+                    // 1 receipt number, 2 day report number, 3 receipts today, 4 (data only) the date
+                    string[] items = { m_ReceiptNo.ToString(s_Inv), m_ZNumber.ToString(s_Inv),
+                                       m_DayReceipts.ToString(s_Inv), Now.ToString("ddMMyyyy", s_Inv) };
                     int item = int.Parse(v[0]);
-                    if (item < 1 || item > counters.Length) return NotFound;
-                    r.Add(counters[item - 1].ToString(s_Inv));
+                    if (item < 1 || item > (f_Cmd == "GetData" ? 4 : 3)) return NotFound;
+                    if (f_Cmd == "GetData") r.Add(v[0]);
+                    r.Add(items[item - 1]);
                     return Ok;
                 case "GetTotalizer":
                     r.Add(v[0]);
