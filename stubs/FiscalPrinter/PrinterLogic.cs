@@ -95,7 +95,7 @@ namespace Telbetec.Stubs
             m_Total = m_Paid = 0;
             m_ReceiptNo++;
             m_ReceiptStart.Add(Journal.Count + 1);
-            Print("Header", m_ReceiptNo.ToString(s_Inv), Stamp());
+            Print("Header", m_ReceiptNo.ToString(s_Inv), Now.ToString("ddMMyyyy", s_Inv), Now.ToString("HHmmss", s_Inv));
             if (f_Kind == eReceipt.Fiscal)
                 f_Result.Add(m_ReceiptNo.ToString(s_Inv));
             return Ok;
@@ -430,8 +430,10 @@ namespace Telbetec.Stubs
                 // journal
                 case "ExportJournal":
                 case "GetJournalLinesData":
-                case "PrintJournalContent":
                     return ReadLine(v[0], int.Parse(v[1]), 1, Journal.Count, r);
+                case "PrintJournalContent":
+                    // printed again, so nothing comes back
+                    return ReadLine("X", int.Parse(v[0]), 1, Journal.Count, new List<string>());
                 case "GetJournalSegmentLine":
                     return ReadLine(v[0], m_SegmentFrom + int.Parse(v[1]) - 1, m_SegmentFrom, m_SegmentTo, r);
                 case "OpenJournalSegment":
