@@ -107,7 +107,9 @@ namespace Telbetec.FiStore.Example
             {
                 if (!m_Names.TryGetValue(f_ServicePoint, out string name))
                     return ServChannelExcept.SendFailed;
-                m_Replies[f_ServicePoint]++;
+                // Notices come between the replies; only a Response answers the request.
+                if (f_Response.Contains("<Response"))
+                    m_Replies[f_ServicePoint]++;
                 Console.WriteLine(name + " < " + f_Response.Trim());
             }
             return ServChannelExcept.Ok;
