@@ -54,5 +54,21 @@ namespace Telbetec.FiStore.Tests
                 Assert.Equal(1301, ErrorCode(host.Print(holder, "PrintDayXReport")));
             }
         }
+
+        [Fact]
+        public void RejectedPrinterRequestLeavesThePrinterReady()
+        {
+            using (TestHost host = new TestHost())
+            {
+                object holder = new object();
+                host.ConnectAndClaim(holder);
+                // a value the request cannot be built from
+                Assert.Equal(2210, ErrorCode(host.Print(holder, "ExportJournal", "<From>first</From><Count>1</Count>")));
+                // a group without children leaves nothing to send
+                Assert.Equal(9102, ErrorCode(host.Print(holder, "SetHeader")));
+                Assert.Equal("Ready", Value(host.Ask(holder, "PrinterState", "Controller"), "State"));
+                Assert.Equal(0, ErrorCode(host.Print(holder, "PrintDayXReport")));
+            }
+        }
     }
 }

@@ -182,7 +182,9 @@ namespace Telbetec.FiStore.FiStoreProv
 					// An empty request leaves nothing to send, so no command is pending.
 					m_bPrnCommandToSend = (m_RtlReq.Count > 0);
 				}
-				catch(FiStoreException e) {e.SetFiscalPrinterStatus(f_Code, f_Device); throw;}
+				// A request that cannot be read is dropped, so the station can send the next one.
+				catch(FiStoreException e) {e.SetFiscalPrinterStatus(f_Code, f_Device); Abort(); throw;}
+				catch {Abort(); throw;}
 			}
 		}
 		#endregion

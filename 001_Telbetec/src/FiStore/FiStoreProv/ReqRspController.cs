@@ -715,7 +715,19 @@ namespace Telbetec.FiStore.FiStoreProv
       // writing to printer
       int reqLen;
       // reqLen is passed with the text so the channel writes exactly that length.
-      string req = m_FPrn.GetPrinterRequest(out reqLen);
+      string req;
+      try
+      {
+        req = m_FPrn.GetPrinterRequest(out reqLen);
+      }
+      catch (Exception exc)
+      {
+        // A request that leaves nothing to send (a group without children) is answered with its
+        // error and dropped, instead of ending the service loop.
+        SendErrorResponse(ServiceStatus.ClaimedServicePoint, exc, m_FPrn);
+        m_FPrn.Abort();
+        return false;
+      }
       PrintChannelExcept printChanellState = m_PrinterChannel.Write(req, reqLen);
       // Every result except Ok follows the same steps. The port is closed, the holder gets an
       // error or the released notice, the printer is marked failed, and the claim is broken.
