@@ -55,10 +55,9 @@ namespace Telbetec.FiStore.PrinterChannel
         long m_TimeOutTicks = 0;
 
         /// <summary>
-        /// Used as the lock object for open, close and the vanish check. Because it is an interned
-        /// string literal, any code locking on the same literal shares this lock.
+        /// Used as the lock object for open, close and the vanish check; each channel has its own.
         /// </summary>
-        private string m_LockState = "ComLock";
+        private readonly object m_LockState = new object();
 
         // Блокування доступу до буфера зчитаних даних.
         private readonly object m_PacketLock = new object();
@@ -90,10 +89,11 @@ namespace Telbetec.FiStore.PrinterChannel
 
             try
             {
-                StreamReader sr = new StreamReader(GetConfigFileName());
+                using StreamReader sr = new StreamReader(GetConfigFileName());
                 // The loop has no exit condition. It ends only when ReadLine returns null at end
                 // of file and Split throws, or when int.Parse throws. Both cases are swallowed by
-                // the catch, so a bad value stops the parsing but keeps any earlier one.
+                // the catch, so a bad value stops the parsing but keeps any earlier one; leaving
+                // the block disposes the reader either way.
                 while (true)
                 {
                     string LineData = sr.ReadLine();
@@ -487,10 +487,11 @@ namespace Telbetec.FiStore.PrinterChannel
 
                         if (m_SerialPort.BytesToRead > 0)
                         {
-                            // now get all the received bytes
-                            PacketPart = m_SerialPort.ReadExisting();
                             lock (m_PacketLock)
                             {
+                                // now get all the received bytes; read inside the lock, so a chunk
+                                // that Read() takes meanwhile is not appended out of order
+                                PacketPart = m_SerialPort.ReadExisting();
                                 m_ReadedPacket += PacketPart;
                                 // A trailing "\n" marks the whole reply. The deadline is cleared
                                 // so no timeout follows a completed reply. The buffer is kept
@@ -560,9 +561,9 @@ namespace Telbetec.FiStore.PrinterChannel
             {
                 if (string.IsNullOrEmpty(CommPortName)) continue;
 
-                // Matches by substring, not by equality. So "COM1" is also reported as present
-                // when only "COM10" exists.
-                if (CommPortName.Contains(f_PortName)) return true;
+                // Matches by equality, so "COM1" is not reported as present when only "COM10"
+                // exists.
+                if (CommPortName.Equals(f_PortName)) return true;
             }
 
             return false;
