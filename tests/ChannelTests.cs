@@ -39,9 +39,12 @@ namespace Telbetec.FiStore.Tests
                 object till = new object();
                 host.ConnectAndClaim(till);
                 host.Printer.Silent = true;
-                Assert.Equal(3101, ErrorCode(host.Print(till, "PrintRecSubtotal")));
+                XElement subtotal = host.Print(till, "PrintRecSubtotal");
+                Assert.Equal(3101, ErrorCode(subtotal));
                 Assert.Equal("Release\tREQ", host.Printer.WaitReceived(3)[2]);
                 Assert.Equal("Broken", Value(host.Ask(till, "PrinterState", "Controller"), "State"));
+                // a claim that times out is answered with its own result, as any request is
+                Assert.Equal(ErrorText(subtotal), ErrorText(host.Ask(till, "Claim", "FiscalPrinter")));
             }
         }
 

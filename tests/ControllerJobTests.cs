@@ -72,12 +72,16 @@ namespace Telbetec.FiStore.Tests
         {
             using (TestHost host = new TestHost())
             {
-                object holder = new object(), other = new object();
+                object holder = new object(), gone = new object(), other = new object();
                 Assert.Equal(0, ErrorCode(host.ConnectAndClaim(holder)));
                 Assert.Equal("Claim\tREQ", host.Printer.Received.Single());
+                host.Connect(gone);
+                Assert.Equal(1203, ErrorCode(host.Ask(gone, "Claim", "FiscalPrinter")));
                 host.Connect(other);
                 Assert.Equal(1203, ErrorCode(host.Ask(other, "Claim", "FiscalPrinter")));
 
+                // a station that can no longer be told does not keep the next one from being told
+                host.Gone.Add(gone);
                 Assert.Equal(0, ErrorCode(host.Ask(holder, "Release", "FiscalPrinter")));
                 Assert.Equal("PrinterFreed", Value(host.WaitMessage(other, 3), "Event"));
             }
@@ -152,9 +156,11 @@ namespace Telbetec.FiStore.Tests
         {
             using (TestHost host = new TestHost())
             {
-                object first = new object(), second = new object();
+                object gone = new object(), first = new object(), second = new object();
+                host.Connect(gone);
                 host.Connect(first);
                 host.Connect(second);
+                host.Gone.Add(gone);
                 host.Controller.Dispose();
                 Assert.Equal("ControllerShutdown", Value(XElement.Parse(host.Messages(first).Last()), "Event"));
                 Assert.Equal("ControllerShutdown", Value(XElement.Parse(host.Messages(second).Last()), "Event"));

@@ -25,6 +25,9 @@ namespace Telbetec.FiStore.Tests
         readonly List<Tuple<object, string>> m_Sent = new List<Tuple<object, string>>();
         IRemPosNote m_Provider;
 
+        /// <summary>Stations whose sends fail from now on.</summary>
+        public readonly HashSet<object> Gone = new HashSet<object>();
+
         public FiscalPrinter Printer { get; }
         public ReqRspController Controller { get; private set; }
 
@@ -60,7 +63,11 @@ namespace Telbetec.FiStore.Tests
 
         public ServChannelExcept SendResponse(string f_Response, object f_ServicePoint)
         {
-            lock (m_Sent) m_Sent.Add(Tuple.Create(f_ServicePoint, f_Response));
+            lock (m_Sent)
+            {
+                if (Gone.Contains(f_ServicePoint)) return ServChannelExcept.SendFailed;
+                m_Sent.Add(Tuple.Create(f_ServicePoint, f_Response));
+            }
             return ServChannelExcept.Ok;
         }
 

@@ -42,20 +42,22 @@ namespace Telbetec.Utils
 
 			// Builds the reflected table for the standard polynomial, so results match the common
 			// CRC-32 and not the plain MSB-first variant.
-			s_adwTable = new uint[0x100];
+			// Filled in a local array and published whole, so another thread never sees it half-filled.
+			uint[] adwTable = new uint[0x100];
 
 			uint dwPolynomial = 0x04C11DB7;		// Polynom for CRC-32
 
 			for(uint dwByteNum = 0; dwByteNum <= 0xFF; dwByteNum++)
 			{
-				s_adwTable[dwByteNum] = ReverseBites(dwByteNum, 8) << 24;
+				adwTable[dwByteNum] = ReverseBites(dwByteNum, 8) << 24;
 				for (byte byBitNum = 0; byBitNum < 8; byBitNum++)
 				{
-					s_adwTable[dwByteNum] = (s_adwTable[dwByteNum] << 1) ^
-							( ((s_adwTable[dwByteNum] & 0x80000000) != 0) ? dwPolynomial : 0 );
+					adwTable[dwByteNum] = (adwTable[dwByteNum] << 1) ^
+							( ((adwTable[dwByteNum] & 0x80000000) != 0) ? dwPolynomial : 0 );
 				}
-				s_adwTable[dwByteNum] = ReverseBites(s_adwTable[dwByteNum], 32);
+				adwTable[dwByteNum] = ReverseBites(adwTable[dwByteNum], 32);
 			}
+			s_adwTable = adwTable;
 		}
 
 
@@ -66,7 +68,7 @@ namespace Telbetec.Utils
 		public void CalculateDataBlock(byte[] BytesArray)
 		{
 			// The lazy init is not locked; two threads may both build the table, but the contents
-			// are the same either way.
+			// are the same either way and each is only published once complete.
 			if (s_adwTable == null) SInitTable();
 
 			for (uint i = 0; i < (uint)BytesArray.Length; i++)

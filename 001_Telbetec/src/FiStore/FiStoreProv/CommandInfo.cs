@@ -231,9 +231,9 @@ namespace Telbetec.FiStore.FiStoreProv
             switch (f_Type)
             {
                 case eReqRspQstType.Request:
-                    // A non-empty suffix is mandatory: e.g. with "Req", "PrintReq" matches "Print"
-                    // and "Print" alone returns None.
-                    if (s_ReqSufix != null && s_ReqSufix != "")
+                    // While suffixes are used, a non-empty one is mandatory: e.g. with "Req",
+                    // "PrintReq" matches "Print" and "Print" alone returns None.
+                    if (s_bUseReqRespSufix && s_ReqSufix != null && s_ReqSufix != "")
                     {
                         if (!(f_Name.EndsWith(s_ReqSufix)))
                             return ReqRspCode.None;
@@ -241,7 +241,7 @@ namespace Telbetec.FiStore.FiStoreProv
                     }
                     break;
                 case eReqRspQstType.Response:
-                    if (s_RspSufix != null && s_RspSufix != "")
+                    if (s_bUseReqRespSufix && s_RspSufix != null && s_RspSufix != "")
                     {
                         if (!(f_Name.EndsWith(s_RspSufix)))
                             return ReqRspCode.None;
@@ -272,8 +272,8 @@ namespace Telbetec.FiStore.FiStoreProv
                 {
                     if (s_rgReqName.Length <= nCount)
                         break;
-                    // Suffixes are appended only when enabled, while GetRequestCode always strips
-                    // them, so disabling them with non-empty suffixes breaks round trips.
+                    // Suffixes are appended only when enabled, and GetRequestCode strips them only
+                    // then, so names round trip either way.
                     if (s_bUseReqRespSufix)
                     {
                         switch (f_Type)

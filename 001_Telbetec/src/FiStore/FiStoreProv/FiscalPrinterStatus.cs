@@ -22,10 +22,10 @@ namespace Telbetec.FiStore.FiStoreProv
 	internal sealed class FiscalPrinterStatus: IDeviceState, IDisposable
 	{
 		/// <summary>
-		/// Every public entry point locks on this one string instance, so Connect, Init, the
+		/// Every public entry point locks on this object of its own, so Connect, Init, the
 		/// printer exchange and GetXmlResult never interleave with each other.
 		/// </summary>
-		private string m_LockVar = "";
+		private readonly object m_LockVar = new object();
 		private IRtlRequest m_RtlReq;
 		private IRtlResponse m_RtlRsp;
 		private ReqRspCode m_CurReqCode;
@@ -72,6 +72,8 @@ namespace Telbetec.FiStore.FiStoreProv
 				// can start.
 				if( ProcessingRequest ) throw new FiStoreException(eFiStoreExceptErr.ProcessingRequest, ReqRspCode.Claim, f_Device, eFiStoreExceptOperation.ClaimFP);
 				if( Connected ) throw new FiStoreException(eFiStoreExceptErr.AlreadyClaimed, ReqRspCode.Claim, f_Device, eFiStoreExceptOperation.ClaimFP);
+				// Objects left by a failed claim or a timeout are disposed first.
+				Abort();
 				m_CurReqCode = ReqRspCode.Claim;
 				try
 				{
@@ -102,6 +104,8 @@ namespace Telbetec.FiStore.FiStoreProv
 				if( f_ReqCode == ReqRspCode.ReleaseWithForce ) m_byConnectingState = 0;
 				if( ProcessingRequest ) throw new FiStoreException(eFiStoreExceptErr.ProcessingRequest, f_ReqCode, f_Device, eFiStoreExceptOperation.RelesaseFP);
 				if( !Connected ) throw new FiStoreException(eFiStoreExceptErr.NotClaimed, f_ReqCode, f_Device, eFiStoreExceptOperation.RelesaseFP);
+				// Any previous result that GetXmlResult never collected is dropped here.
+				Abort();
 				m_CurReqCode = ReqRspCode.Release;
 				try
 				{
@@ -336,8 +340,8 @@ namespace Telbetec.FiStore.FiStoreProv
 		}
 		/// <summary>
 		/// Not locked. The timeout becomes an error in the result (inside the open group if there
-		/// is one), the device counts as disconnected, and a Release message is returned for the
-		/// caller to send.
+		/// is one), the device counts as disconnected with no claim or release in progress, and a
+		/// Release message is returned for the caller to send.
 		/// </summary>
 		public string SetTimeOutFromEcr()
 		{
@@ -358,6 +362,7 @@ namespace Telbetec.FiStore.FiStoreProv
 			m_bPrnCommandToSend = false;
 			m_bIsPosResponseReady = true;
 			m_bConnected = false;
+			m_byConnectingState = 0;
 			IReqItem l_ReqItem;
 			ReqRspFactory.CreateReqItem(ReqRspCode.Release, out l_ReqItem);
 			string l_Message;
@@ -372,6 +377,8 @@ namespace Telbetec.FiStore.FiStoreProv
 				// The result cannot be read during claim or release; the next reply still expects
 				// the request objects.
 				if( m_byConnectingState > 0 ) throw new FiStoreException(eFiStoreExceptErr.ProcessingRequest, this, eFiStoreExceptOperation.GetXmlResponse);
+				// Nor while a request is still being exchanged with the printer.
+				if( ProcessingRequest ) throw new FiStoreException(eFiStoreExceptErr.ProcessingRequest, this, eFiStoreExceptOperation.GetXmlResponse);
 				// Null means nothing is pending, either never set up or already collected.
 				if( m_RtlRsp == null ) return null;
 				try

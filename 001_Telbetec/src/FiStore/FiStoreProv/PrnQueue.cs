@@ -6,7 +6,8 @@ using Telbetec.FiStore.PrinterChannel;
 namespace Telbetec.FiStore.FiStoreProv
 {
 	/// <summary>
-	/// Holds printer port events in arrival order until the waiting thread takes them.
+	/// Holds printer port events in arrival order until the waiting thread takes them. The channel
+	/// thread adds while the service loop takes, so every access locks the list.
 	/// </summary>
 	sealed class PrnQueue: EventQueue, IPrintChannelNote
 	{
@@ -19,7 +20,7 @@ namespace Telbetec.FiStore.FiStoreProv
 		
 		public int RequestCount
 		{
-			get { return m_EventList.Count; }
+			get { lock(m_EventList) return m_EventList.Count; }
 		}
 		
 		/// <summary>
@@ -30,16 +31,19 @@ namespace Telbetec.FiStore.FiStoreProv
 		{
 			get
 			{
-				ComPortEventType cmdInx = m_EventList[0];
-				m_EventList.RemoveAt(0);
-				return cmdInx;
+				lock(m_EventList)
+				{
+					ComPortEventType cmdInx = m_EventList[0];
+					m_EventList.RemoveAt(0);
+					return cmdInx;
+				}
 			}
 		}
 		
 		//IPrintChannelNote implementation
 		int IPrintChannelNote.NotifyComPortEvent(ComPortEventType Event)
 		{
-			m_EventList.Add(Event);
+			lock(m_EventList) m_EventList.Add(Event);
 			// Returns 0 if the wait handle was signalled, otherwise 1.
 			return (NotifyEvent())?0: 1;
 		}

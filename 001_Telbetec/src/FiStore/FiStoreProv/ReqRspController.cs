@@ -179,16 +179,17 @@ namespace Telbetec.FiStore.FiStoreProv
           if (m_ServiceList!=null)
           while(m_ServiceList.Count>0)
           {
+            ServiceStatus pService = m_ServiceList[0];
             try{
               // Each station gets its own try, so one failed send does not stop the notices to the
               // rest.
-              SendResponse(FreedNotif, m_ServiceList[0].ServicePoint);
+              SendResponse(FreedNotif, pService.ServicePoint);
             }catch{}
             try
             {
-              // The head of the list is always removed, so the loop moves on even when the send
-              // failed.
-              m_ServiceList.RemoveAt(0);
+              // The station told is always removed, so the loop moves on even when the send
+              // failed, which already removed it.
+              m_ServiceList.Remove(pService);
             }catch{}   
           }               
         }
@@ -627,7 +628,7 @@ namespace Telbetec.FiStore.FiStoreProv
             case ComPortEventType.OutputTimeOut:
               
               FiStoreException errExc;
-              if (!(m_PrinterChannel is System.IO.IOException))
+              if (!(m_PrinterChannel.LastException is System.IO.IOException))
               {
                 m_PrinterChannel.Write(m_FPrn.SetTimeOutFromEcr(), -1);
                 errExc = new FiStoreException(eFiStoreExceptErr.TimeOut, m_FPrn, eFiStoreExceptOperation.ResponseRead);
@@ -1057,33 +1058,35 @@ namespace Telbetec.FiStore.FiStoreProv
       //send freed notif to others
       if (s_FreedNtf != null && s_FreedNtf != "" && m_ServiceList!=null)
       {
-        for (int i = 0; i < m_ServiceList.Count; i++)
+        // A failed send removes its station from m_ServiceList, so the loop runs over a copy.
+        ServiceStatus[] pServices = m_ServiceList.ToArray();
+        for (int i = 0; i < pServices.Length; i++)
         {
-          if (m_ServiceList[i].SendFreed)
+          if (pServices[i].SendFreed)
           {
             try
             {
-              SendResponse(s_FreedNtf, m_ServiceList[i].ServicePoint);
+              SendResponse(s_FreedNtf, pServices[i].ServicePoint);
               // The flag is cleared only after a successful send, so a station is told once.
-              m_ServiceList[i].SendFreed = false;
+              pServices[i].SendFreed = false;
             }
             catch (Exception exc)
             {
-              if (m_PosAppLog != null && m_ServiceList[i]!=null && m_ServiceList[i].ServicePoint!=null)
+              if (m_PosAppLog != null && pServices[i]!=null && pServices[i].ServicePoint!=null)
               {
-                m_PosAppLog.ConnectionError(m_ServiceList[i].ServicePoint, exc);
-                m_PosAppLog.Disconnect(m_ServiceList[i].ServicePoint);
+                m_PosAppLog.ConnectionError(pServices[i].ServicePoint, exc);
+                m_PosAppLog.Disconnect(pServices[i].ServicePoint);
               }
               try
               {
                 // A failed station is removed from the list and is not retried.
-                m_ServiceList.Remove(m_ServiceList[i]);
+                m_ServiceList.Remove(pServices[i]);
               }
               catch(Exception ex)
               {
-                if (m_PosAppLog != null && m_ServiceList[i]!=null && m_ServiceList[i].ServicePoint!=null)
+                if (m_PosAppLog != null && pServices[i]!=null && pServices[i].ServicePoint!=null)
                 {
-                  m_PosAppLog.ConnectionError(m_ServiceList[i].ServicePoint, ex);
+                  m_PosAppLog.ConnectionError(pServices[i].ServicePoint, ex);
                 }
               }
             }

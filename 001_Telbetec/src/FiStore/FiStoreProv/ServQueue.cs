@@ -6,8 +6,8 @@ using Telbetec.FiStore.FiStoreProv;
 namespace Telbetec.FiStore.FiStoreProv
 {
     /// <summary>
-    /// Unsynchronised FIFO of channel events; producers and the consumer must not touch it
-    /// concurrently.
+    /// FIFO of channel events; the host's threads add while the service loop takes, so every access
+    /// locks the list.
     /// </summary>
     internal class ServQueue : EventQueue, IRemPosNote
     {
@@ -27,7 +27,7 @@ namespace Telbetec.FiStore.FiStoreProv
 
         public int RequestCount
         {
-            get { return m_EventList.Count; }
+            get { lock (m_EventList) return m_EventList.Count; }
         }
 
         /// <summary>
@@ -35,10 +35,12 @@ namespace Telbetec.FiStore.FiStoreProv
         /// </summary>
         public void GetFirstRequest(out ChanEventType f_Event, out object f_ServicePoint)
         {
+            lock (m_EventList)
+            {
              f_Event = m_EventList[0].EventType;
              f_ServicePoint = m_EventList[0].EventServicePoint;
              m_EventList.RemoveAt(0);
-
+            }
         }
         
         /// <summary>
@@ -49,7 +51,7 @@ namespace Telbetec.FiStore.FiStoreProv
             EventIdent event1 = new EventIdent();
             event1.EventType = Event;
             event1.EventServicePoint = ServicePoint;
-            m_EventList.Add(event1);
+            lock (m_EventList) m_EventList.Add(event1);
             if (base.NotifyEvent())
                 return 0;
             return 1;

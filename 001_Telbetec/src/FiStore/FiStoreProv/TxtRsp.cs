@@ -284,7 +284,7 @@ namespace Telbetec.FiStore.FiStoreProv
 		/// </summary>
 		internal static string GetVersionInfo()
 		{
-			CConfigFile fileCert = new CConfigFile();
+			using CConfigFile fileCert = new CConfigFile();
 			if (fileCert.OpenFile("#") != eFileRetVal.AllOk)
 				return null;
 

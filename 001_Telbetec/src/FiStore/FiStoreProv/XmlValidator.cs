@@ -90,9 +90,9 @@ namespace Telbetec.FiStore.FiStoreProv
 
 		/// <summary>
 		/// SchemaDefinition may hold "list=version:file" entries separated by tabs, and listed
-		/// schemas occupy slots 1 and up. Parse errors are swallowed, leaving the arrays partly
-		/// filled. The final GetSchemaSet(0) loads the default schema at once, so a missing default
-		/// file fails type initialization.
+		/// schemas occupy slots 1 and up. An entry that does not parse keeps version 0 in its slot
+		/// and the entries after it are still read. The final GetSchemaSet(0) loads the default
+		/// schema at once, so a missing default file fails type initialization.
 		/// </summary>
 		static XmlValidator()
 		{			
@@ -134,8 +134,14 @@ namespace Telbetec.FiStore.FiStoreProv
 										// which GetPosFromVersion ignores.
 										i++;
 
-										s_SchemaVersionList[i] = Int32.Parse(verdef[0]);
-										s_SchemaFileNamesList[i] = verdef[1];
+										try
+										{
+											s_SchemaFileNamesList[i] = verdef[1];
+											s_SchemaVersionList[i] = Int32.Parse(verdef[0]);
+										}
+										catch (Exception)
+										{
+										}
 									}
 								}
 								catch (Exception)
@@ -286,16 +292,6 @@ namespace Telbetec.FiStore.FiStoreProv
 			xmlDoc.PreserveWhitespace = true;
             xmlDoc.LoadXml(f_ReqXmlStr);
 
-            // Remove whitespace
-			RemoveWhiteSpace(xmlDoc);
-
-			//Remove comments
-			XmlNodeList comments = xmlDoc.SelectNodes("//comment()");
-			foreach (XmlNode node in comments)
-			{
-				node.ParentNode.RemoveChild(node);
-			} 
-
 			// Searched in the raw string, not in the parsed document.
 			int f_pos = f_ReqXmlStr.IndexOf("<Request");
             if (f_pos < 0)
@@ -340,6 +336,18 @@ namespace Telbetec.FiStore.FiStoreProv
 
 			//insert valid substring
 			f_ReqXmlStr = f_ReqXmlStr.Insert(f_pos, @"<Request xmlns=""http://www.telbetec.sk/retail/namespace"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xsi:schemaLocation=""http://www.telbetec.sk/retail/namespace FisRetail.xsd"">"+ toinsert);
+			// The rewritten text is the document that is cleaned, validated and returned.
+            xmlDoc.LoadXml(f_ReqXmlStr);
+
+            // Remove whitespace
+			RemoveWhiteSpace(xmlDoc);
+
+			//Remove comments
+			XmlNodeList comments = xmlDoc.SelectNodes("//comment()");
+			foreach (XmlNode node in comments)
+			{
+				node.ParentNode.RemoveChild(node);
+			} 
 
 			XmlSchemaSet schemaSet;
 			// Without a service status the default schema is used.

@@ -120,7 +120,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                                     m_AttrNames[m_nTotalCountPos - 1]);
       }
       // The journal type attribute is swapped for its protocol value only while the commands are
-      // built, and is put back at the end of the method.
+      // built, and is put back in the finally block, also when building fails.
       string sOrigJrnType = null;
       if ((m_nJournalTranformType >= 0) && (m_nJournalTranformType < m_AttrValues.Length))
       {
@@ -141,7 +141,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         {
           // Placeholders run from the highest number down, so "%10" is replaced before "%1" can
           // eat its prefix; with three values, %3, %2 and %1 are replaced in that order.
-          for (int i = 1; i < (m_AttrValues.Length + 1); ++i)
+          for (int i = m_AttrValues.Length; i > 0; --i)
           {
             m_PrnCmdTemplate.Replace("%" + i.ToString(), m_AttrValues[i - 1]);
           }
@@ -172,10 +172,10 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       finally
       {
         m_PrinterCommand = null;
-      }
-      if (sOrigJrnType != null)
-      {
-        m_AttrValues[m_nJournalTranformType] = sOrigJrnType;
+        if (sOrigJrnType != null)
+        {
+          m_AttrValues[m_nJournalTranformType] = sOrigJrnType;
+        }
       }
     }
 

@@ -57,7 +57,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
             }
             if (String.IsNullOrEmpty(f_IdentType) || String.IsNullOrEmpty(m_PrinterCommand)) return;
             // Drops the trailing newline, then skips command name and "REQ": Head[i] maps to field
-            // i + 2.
+            // i + 2, and names past the last field are not written.
             string[] arrRespText = m_PrinterCommand.Trim('\n').Split('\t');
             if (arrRespText.Length < 3) return;
                 
@@ -92,7 +92,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                 f_Node.AppendChild(newNode);
                 f_Node = newNode;
             }
-            for (int i = 0; i < Head.Length; i++)
+            for (int i = 0; i < Head.Length && i + 2 < arrRespText.Length; i++)
             {
                 if (!String.IsNullOrEmpty(Head[i]))
                 {

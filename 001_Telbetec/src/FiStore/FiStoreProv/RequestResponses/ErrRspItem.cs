@@ -413,34 +413,36 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
     {
       // if no data values are defined, accept one root data value
       m_RootValue = null;
-      // With no Head, exactly one data field becomes the root element text; more than one field
-      // then falls into the Head-based code.
+      // With no Head, exactly one data field becomes the root element text; any other count is
+      // a reply error.
       if (m_AttrNames == null && f_nProcessed + 1 == f_RspValues.Length)
       {
         m_RootValue = f_RspValues[f_nProcessed];
         return;
       }
+      if (m_AttrNames == null)
+        ThrowResponseError(eFiStoreExceptErr.BadRspDataCount, "1");
 
       // redefine last item as merging all remainning values
       if (f_nProcessed + m_AttrNames.Length != f_RspValues.Length)
       {
         // Merge keeps leading fields one per column; extra fields end up tab-joined in the final
-        // slot, which only matches Head when there are more fields than columns.
+        // slot, and columns past the last field stay empty.
         if (m_bMergeParamList)
         {
           StringBuilder Builder = new StringBuilder(150);
           int nCnt = 0;
-          while (f_nProcessed < f_RspValues.Length)
+          int nLast = Math.Min(f_nProcessed + m_AttrNames.Length, f_RspValues.Length) - 1; // last field kept
+          for (int nMerged = nLast; nMerged < f_RspValues.Length; nMerged++)
           {
             if (Builder.Length > 0) Builder.Append(c_ItemSeparator);
-            Builder.Append(f_RspValues[f_nProcessed]);
-            f_nProcessed ++; // move to next index
+            Builder.Append(f_RspValues[nMerged]);
             nCnt ++; // increase counter
           }
-          // Example: three columns and five fields at offset 3 leave the last slot holding all
-          // five joined, and the loop below then reads from there.
-          f_nProcessed = f_RspValues.Length - 1; // replace last item
-          f_RspValues[f_nProcessed] = Builder.ToString();
+          // Example: three columns and five fields at offset 3 keep the first two fields, and
+          // the last slot holds the other three joined.
+          Array.Resize(ref f_RspValues, nLast + 1); // the joined fields end here
+          f_RspValues[nLast] = Builder.ToString();
         }
         // else throw exception about wrong parameter count
         else

@@ -144,9 +144,9 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         {
           XmlNode newNode = f_DataNode;
           f_DataNode = f_SrcDoc.CreateElement(sElemLnHead, sNameSpace);
-          foreach (XmlNode child in newNode)
+          while (newNode.FirstChild != null)
           {
-            f_DataNode.AppendChild(child);
+            f_DataNode.AppendChild(newNode.FirstChild);
           }
         }
         String sLineTagsHead = s_LinesDefs.GetXmlValue(m_JrnLineHeader + "_Tranform");

@@ -154,12 +154,13 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         }
 
         /// <summary>
-        /// Sized from m_AttrNames, so the "Head" line must come before any transformation line.
+        /// Sized from m_AttrNames and MaxCount, whichever is larger, so the "Head" line must come
+        /// before any transformation line.
         /// </summary>
         protected bool SetTransformation(int f_nPos, ITransformValue f_TransformClass)
         {
             if (m_TransformValues == null)
-                m_TransformValues = new ITransformValue[m_AttrNames.Length];
+                m_TransformValues = new ITransformValue[Math.Max(m_AttrNames.Length, m_MaxDataCount)];
             m_TransformValues[f_nPos] = f_TransformClass;
             return true;
         }
@@ -288,6 +289,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                 case "NfPrintStr":
                 case "DescString":
                 case "GroupValue":
+                case "Or":
                     try { nPos = int.Parse(Data[1]); }
                     catch { nPos = -1; return false; }
                     if (nPos < 0 || nPos >= m_AttrNames.Length) return false;

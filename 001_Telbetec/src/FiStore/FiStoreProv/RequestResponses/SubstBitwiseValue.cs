@@ -36,7 +36,8 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                   break;
                 }
                 // Every table key must parse as an integer; e.g. keys 1, 2, 4 and value 5 give
-                // "A;C".
+                // "A;C". Lines that held no key are skipped.
+                if (m_ProtocolValues[i] == null) continue;
                 if ((nBitwise & int.Parse(m_ProtocolValues[i])) != 0)
                     sValueBuilder += m_XmlValues[i] + ';';
             }

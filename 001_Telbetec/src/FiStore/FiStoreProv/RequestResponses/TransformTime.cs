@@ -90,7 +90,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
           m_DateFormat == eFormat.DateAll ) //length misspecification - failure
       {
         // DateAll here only accepts 8-digit dates and, unlike DateOnly, goes on to add a time part
-        // after them.
+        // after them: midnight, e.g. "15032021" becomes "2021-03-15T00:00:00".
         if (f_ProtocolValue.Length != 8) return f_ProtocolValue;
         if (f_ProtocolValue == "00000000") return ""; //if no date is set
       }
@@ -115,7 +115,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       Builder.Append('T');
 			// "150320211020" becomes "2021-03-15T10:20" and then gets ":00"; a 14-digit value gets
 			// its seconds split by a second colon.
-			Builder.Append(f_ProtocolValue.Substring(8));
+			Builder.Append(f_ProtocolValue.Length == 8 ? "0000" : f_ProtocolValue.Substring(8));
 			Builder.Insert(13, ':');
       if (f_ProtocolValue.Length == 14)
 				Builder.Insert(16, ':');
