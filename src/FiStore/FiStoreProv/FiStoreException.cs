@@ -36,10 +36,10 @@ namespace Telbetec.FiStore.FiStoreProv
 				oCfgFile.Dispose();
 			}
 
-			m_nErrorTextCount = 0;
-			// Sized for every line so no resize is needed; only the first m_nErrorTextCount rows
+			s_nErrorTextCount = 0;
+			// Sized for every line so no resize is needed; only the first s_nErrorTextCount rows
 			// are filled and the rest stay null.
-			m_ErrorMessages = new string[rec.Length][];
+			s_ErrorMessages = new string[rec.Length][];
 
 			for (int i = 0; i < rec.Length; i++)
 			{
@@ -55,15 +55,15 @@ namespace Telbetec.FiStore.FiStoreProv
 
 				// Lets the table store a line break as the two characters backslash and n.
 				strParts[5] = strParts[5].Replace("\\n", "\n");
-				m_ErrorMessages[m_nErrorTextCount] = strParts;
-				m_nErrorTextCount++;
+				s_ErrorMessages[s_nErrorTextCount] = strParts;
+				s_nErrorTextCount++;
 			}
 
 			// read operation texts
 
 			try
 			{
-				// Operation names are optional; if this file is missing, m_nErrorOperationCount
+				// Operation names are optional; if this file is missing, s_nErrorOperationCount
 				// stays zero and {Operation} is replaced with null, which leaves empty text.
 				if (oCfgFile.OpenFile("Defs\\MyErrorFunctions") != eFileRetVal.AllOk) return;
 				if (oCfgFile.ReadWholeArray(out rec) == false) return;
@@ -74,8 +74,8 @@ namespace Telbetec.FiStore.FiStoreProv
 				oCfgFile.Dispose();
 			}
 
-			m_nErrorOperationCount = 0;
-			m_OperationList = new string[rec.Length][];
+			s_nErrorOperationCount = 0;
+			s_OperationList = new string[rec.Length][];
 
 			for (int i = 0; i < rec.Length; i++)
 			{
@@ -87,8 +87,8 @@ namespace Telbetec.FiStore.FiStoreProv
 				string[] strParts = rec[i].Split('\t');
 				if (strParts.Length != 2) continue;
 
-				m_OperationList[m_nErrorOperationCount] = strParts;
-				m_nErrorOperationCount++;
+				s_OperationList[s_nErrorOperationCount] = strParts;
+				s_nErrorOperationCount++;
 			}
 		}
 
@@ -144,20 +144,20 @@ namespace Telbetec.FiStore.FiStoreProv
 			string strRetDevice = f_Device.ToString();
 			string strOperation = f_Operation.ToString();
 
-			for (int i = 0; i < m_nErrorTextCount; i++)
+			for (int i = 0; i < s_nErrorTextCount; i++)
 			{
-				if (m_ErrorMessages[i][(int)eErrCompPlace.ErrCode].Equals(strErrCode, StringComparison.InvariantCultureIgnoreCase) == false) continue;
-				if (m_ErrorMessages[i][(int)eErrCompPlace.ReqCode] != "*" && m_ErrorMessages[i][(int)eErrCompPlace.ReqCode].Equals(strRetCode, StringComparison.InvariantCultureIgnoreCase) == false) continue;
-				if (m_ErrorMessages[i][(int)eErrCompPlace.DeviceCode] != "*" && m_ErrorMessages[i][(int)eErrCompPlace.DeviceCode].Equals(strRetDevice, StringComparison.InvariantCultureIgnoreCase) == false) continue;
-				if (m_ErrorMessages[i][(int)eErrCompPlace.Operation] != "*" && m_ErrorMessages[i][(int)eErrCompPlace.Operation].Equals(strOperation, StringComparison.InvariantCultureIgnoreCase) == false) continue;
+				if (s_ErrorMessages[i][(int)eErrCompPlace.ErrCode].Equals(strErrCode, StringComparison.InvariantCultureIgnoreCase) == false) continue;
+				if (s_ErrorMessages[i][(int)eErrCompPlace.ReqCode] != "*" && s_ErrorMessages[i][(int)eErrCompPlace.ReqCode].Equals(strRetCode, StringComparison.InvariantCultureIgnoreCase) == false) continue;
+				if (s_ErrorMessages[i][(int)eErrCompPlace.DeviceCode] != "*" && s_ErrorMessages[i][(int)eErrCompPlace.DeviceCode].Equals(strRetDevice, StringComparison.InvariantCultureIgnoreCase) == false) continue;
+				if (s_ErrorMessages[i][(int)eErrCompPlace.Operation] != "*" && s_ErrorMessages[i][(int)eErrCompPlace.Operation].Equals(strOperation, StringComparison.InvariantCultureIgnoreCase) == false) continue;
 
 				// found
 
-				if (m_ErrorMessages[i][(int)eErrCompPlace.Name] == null || m_ErrorMessages[i][(int)eErrCompPlace.Name] == "")
+				if (s_ErrorMessages[i][(int)eErrCompPlace.Name] == null || s_ErrorMessages[i][(int)eErrCompPlace.Name] == "")
 					f_ErrorName = strErrCode;
-				else f_ErrorName = m_ErrorMessages[i][(int)eErrCompPlace.Name];
+				else f_ErrorName = s_ErrorMessages[i][(int)eErrCompPlace.Name];
 
-				string strMessages = m_ErrorMessages[i][(int)eErrCompPlace.Message];
+				string strMessages = s_ErrorMessages[i][(int)eErrCompPlace.Message];
 
 				// replace all {} markers with their real meaning for names only
 				if (strMessages.Contains("{"))
@@ -202,9 +202,9 @@ namespace Telbetec.FiStore.FiStoreProv
 		/// <returns>Text for given operation.</returns>
 		private static string FindOperationName(string f_Operation)
 		{
-			for (int i=0; i< m_nErrorOperationCount; i++)
-				if (m_OperationList[i][(int)eOperationList.Enum].Equals(f_Operation, StringComparison.InvariantCultureIgnoreCase))
-					return m_OperationList[i][(int)eOperationList.Text];
+			for (int i=0; i< s_nErrorOperationCount; i++)
+				if (s_OperationList[i][(int)eOperationList.Enum].Equals(f_Operation, StringComparison.InvariantCultureIgnoreCase))
+					return s_OperationList[i][(int)eOperationList.Text];
 			return null;
 		}
 
@@ -313,11 +313,11 @@ namespace Telbetec.FiStore.FiStoreProv
 		// 10.1.0	CancelReq	Controller	Close	Cashier presses CANCEL on his screen during <OPERATION> operation.
 		// <<<
 
-		static int m_nErrorTextCount;
-		private static string[][] m_ErrorMessages;
+		static int s_nErrorTextCount;
+		private static string[][] s_ErrorMessages;
 
-		static int m_nErrorOperationCount;
-		private static string[][] m_OperationList;
+		static int s_nErrorOperationCount;
+		private static string[][] s_OperationList;
 
 		eFiStoreExceptErr m_ExcptType;
 		ReqRspCode m_RequestError;

@@ -15,9 +15,9 @@ namespace Telbetec.FiStore.FiStoreProv
     /// Upper bound in milliseconds on each wait, so the loop also polls the queues and printer
     /// state when no event is signalled.
     /// </summary>
-    const int m_RefreshTime = 10;
-    const int m_TerminateWaitTime = 1000;
-    const int m_PosTimeOut = 30000;
+    const int c_RefreshTime = 10;
+    const int c_TerminateWaitTime = 1000;
+    const int c_PosTimeOut = 30000;
     static readonly string s_FreedNtf;
     static readonly string s_ReleasedNtf;
 
@@ -104,9 +104,9 @@ namespace Telbetec.FiStore.FiStoreProv
     {
       // stop
       m_bServiceLoopActive = false;
-      // Waits up to m_TerminateWaitTime (1000 ms) for the loop to end on its own, then aborts it.
+      // Waits up to c_TerminateWaitTime (1000 ms) for the loop to end on its own, then aborts it.
       // Either way the loop's finally block sends the shutdown notices.
-      if (m_ServiceLoopThread.IsAlive && !m_ServiceLoopThread.Join(m_TerminateWaitTime))
+      if (m_ServiceLoopThread.IsAlive && !m_ServiceLoopThread.Join(c_TerminateWaitTime))
         m_ServiceLoopThread.Abort();
       // unadvise
       m_RemPos.UnadviseProvider();
@@ -135,7 +135,7 @@ namespace Telbetec.FiStore.FiStoreProv
         while(m_bServiceLoopActive)
         {
           // wait event
-          m_ServiceLoopEvent.WaitOne(m_RefreshTime, false);
+          m_ServiceLoopEvent.WaitOne(c_RefreshTime, false);
 
           // POS request queue
           if (m_pServQueue.RequestCount > 0)

@@ -17,9 +17,9 @@ namespace Telbetec.FiStore.FiStoreProv
         internal static readonly string XmlVersionInfo = null;
         internal static readonly string XmlGrantedVal;
 
-		private static readonly string[] m_StateRspTemplate =  null;
-		private static string[] m_ErrorDescList = null;
-		private static ITransformValue m_ResponseFormat;
+		private static readonly string[] s_StateRspTemplate =  null;
+		private static string[] s_ErrorDescList = null;
+		private static ITransformValue s_ResponseFormat;
 
         /// <summary>
         /// ResponseXml, StateResponse and GetGrantedResponse are required, and a failure throws
@@ -40,16 +40,16 @@ namespace Telbetec.FiStore.FiStoreProv
                 cfgFile.Close();
 
 				if (cfgFile.OpenFile("Defs\\StateResponse") != eFileRetVal.AllOk ||
-					!cfgFile.ReadWholeArray(out m_StateRspTemplate))
+					!cfgFile.ReadWholeArray(out s_StateRspTemplate))
                 {
 					throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_DefinitionNotFound, null, eFiStoreExceptOperation.InternalDef, "StateResponse");
                 }
 				// Template lines store line breaks and tabs as the two-character escapes "\n" and
 				// "\t", which are turned into real characters here. Lines are indexed by
 				// eStateResponse value, so their order in the file must follow the enum.
-				for (nIndex = 0; nIndex < m_StateRspTemplate.Length; nIndex++)
+				for (nIndex = 0; nIndex < s_StateRspTemplate.Length; nIndex++)
 				{
-					m_StateRspTemplate[nIndex] = m_StateRspTemplate[nIndex].Replace("\\n", "\n").Replace("\\t", "\t");
+					s_StateRspTemplate[nIndex] = s_StateRspTemplate[nIndex].Replace("\\n", "\n").Replace("\\t", "\t");
 				}
 				cfgFile.Close();
 
@@ -68,11 +68,11 @@ namespace Telbetec.FiStore.FiStoreProv
 
 				if (cfgFile.OpenFile("Defs\\ErrorList") == eFileRetVal.AllOk)
 				{
-					cfgFile.ReadWholeArray(out m_ErrorDescList);
+					cfgFile.ReadWholeArray(out s_ErrorDescList);
 				}
 				cfgFile.Close();
 
-				m_ResponseFormat = new SubstituteValue("ResponseFormat", SubstituteValue.eSubstType.UnknownNull);
+				s_ResponseFormat = new SubstituteValue("ResponseFormat", SubstituteValue.eSubstType.UnknownNull);
 			}
         }
 
@@ -94,8 +94,8 @@ namespace Telbetec.FiStore.FiStoreProv
 			// The namespace comes from the second child of the source document, so the document
 			// must have at least two child nodes.
 			strNs = f_SrcDocument.ChildNodes[1].NamespaceURI;
-			node = f_SrcDocument.CreateElement(m_ResponseFormat.GetXmlValue("RspRoot"), strNs);
-			nodeChild = f_SrcDocument.CreateElement(m_ResponseFormat.GetXmlValue("ErrCode"), strNs);
+			node = f_SrcDocument.CreateElement(s_ResponseFormat.GetXmlValue("RspRoot"), strNs);
+			nodeChild = f_SrcDocument.CreateElement(s_ResponseFormat.GetXmlValue("ErrCode"), strNs);
 			nodeChild.InnerText = f_nErrorCode.ToString();
 			node.AppendChild(nodeChild);
 			if (f_nErrorCode == 0)
@@ -117,7 +117,7 @@ namespace Telbetec.FiStore.FiStoreProv
 			else
 				strPath += "," + f_nErrorChildPos.ToString();
 
-			string errXpath = m_ResponseFormat.GetXmlValue(strPath);
+			string errXpath = s_ResponseFormat.GetXmlValue(strPath);
 			if (errXpath != null)
 				errXpath = errXpath.Replace("%1", f_nErrorRootPos.ToString()).Replace("%2", f_nErrorChildPos.ToString());
 
@@ -135,12 +135,12 @@ namespace Telbetec.FiStore.FiStoreProv
 			else
 				strPathDesc += "T";
 
-			string strDescTmpl = m_ResponseFormat.GetXmlValue(strPathDesc);
+			string strDescTmpl = s_ResponseFormat.GetXmlValue(strPathDesc);
 			if (strDescTmpl != null)
 				strDescTmpl = strDescTmpl.Replace("%1", strErrName).Replace("%2", errXpath).Replace("%3", strErrExcpt);
 			if (strDescTmpl != null && strDescTmpl.Length > 0)
 			{
-				nodeChild = f_SrcDocument.CreateElement(m_ResponseFormat.GetXmlValue("ErrDesc"), strNs);
+				nodeChild = f_SrcDocument.CreateElement(s_ResponseFormat.GetXmlValue("ErrDesc"), strNs);
 				nodeChild.InnerText = strDescTmpl;
 				node.AppendChild(nodeChild);
 			}
@@ -167,10 +167,10 @@ namespace Telbetec.FiStore.FiStoreProv
 				return true;
 			}
 
-			if (m_ErrorDescList != null)
+			if (s_ErrorDescList != null)
 			{
 				strCode = f_nErrorCode.ToString("D3");
-				foreach (string errdef in m_ErrorDescList)
+				foreach (string errdef in s_ErrorDescList)
 				{
 					lineItems = errdef.Split('\t');
 					if (lineItems[0].Equals(strCode))
@@ -241,7 +241,7 @@ namespace Telbetec.FiStore.FiStoreProv
 			int nStateIndex = (int)f_State;
 
 			string sendStr = XmlRspTemplate;
-			string xmlItem = m_StateRspTemplate[nStateIndex];
+			string xmlItem = s_StateRspTemplate[nStateIndex];
 			sendStr = sendStr.Replace("%Cmd%",CommandInfo.GetCommandName(ReqRspCode.PrinterState));
 			sendStr = sendStr.Replace("%Dev%", f_DevCode.ToString());
 			if (f_State == eStateResponse.Busy)

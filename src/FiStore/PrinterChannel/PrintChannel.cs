@@ -15,7 +15,7 @@ namespace Telbetec.FiStore.PrinterChannel
     public sealed class PrintChannel : IPrintChannel, IDisposable
     {
         // Текст який додається доо всіх повідомлень.
-        private const string m_PacketTrailer = "\n";
+        private const string c_PacketTrailer = "\n";
 
         // Період у мілісекундах опитування статуса принтера.
         private const int c_RefreshTime = 10;
@@ -351,7 +351,7 @@ namespace Telbetec.FiStore.PrinterChannel
 
                 // A reply counts as complete only when the accumulated text ends with "\n".
                 // Partial data stays buffered for the next call.
-                if (m_ReadedPacket.EndsWith(m_PacketTrailer))
+                if (m_ReadedPacket.EndsWith(c_PacketTrailer))
                 {
                     m_MyLog.ReadedData(m_SerialPort, m_ReadedPacket, true);
 
@@ -392,7 +392,7 @@ namespace Telbetec.FiStore.PrinterChannel
 
                 // Every command must already end with the trailer. A missing "\n" is rejected
                 // rather than appended.
-                if (!Data.EndsWith(m_PacketTrailer))
+                if (!Data.EndsWith(c_PacketTrailer))
                     return PrintChannelExcept.PortParameterIncorrect;
 
                 // Writing requires a live reader thread, because only that thread raises
@@ -496,7 +496,7 @@ namespace Telbetec.FiStore.PrinterChannel
                                 // A trailing "\n" marks the whole reply. The deadline is cleared
                                 // so no timeout follows a completed reply. The buffer is kept
                                 // until Read() takes it.
-                                if (m_ReadedPacket.EndsWith(m_PacketTrailer))
+                                if (m_ReadedPacket.EndsWith(c_PacketTrailer))
                                 {
                                     m_TimeOutTicks = 0;
                                     if (m_Commander != null)
