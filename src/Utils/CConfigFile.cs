@@ -379,12 +379,10 @@ namespace Telbetec.Utils
 
 			try
 			{
-				Encoding encoding = Encoding.UTF8;
 				// All instances share one stream position, so reads from different threads or open
 				// instances can mix with each other.
 				s_FileStream.Position = m_CurrentFileStart;
-				int length = m_CurrentFileLength;
-				f_Data = encoding.GetString(ReadBytes(length));
+				f_Data = Encoding.UTF8.GetString(ReadBytes(m_CurrentFileLength));
 
 				if (f_Data == null)
 					return this.ExitFnctBool(eFileRetVal.NoData);

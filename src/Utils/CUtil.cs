@@ -12,7 +12,7 @@ namespace Telbetec.Utils
 			if (f_Text == null) return false;
 
 			foreach (char chr in f_Text)
-				if (chr < (char)32 && chr != (char)9)
+				if (chr < ' ' && chr != '\t')
 					return true;
 
 			return false;

@@ -323,13 +323,13 @@ namespace Telbetec.FiStore.FiStoreProv
 
             if (ndeElements == null)
             {
-                throw new FiStoreException(eFiStoreExceptErr.User_MissingBasicElements, (FiscalPrinterStatus)null,
+                throw new FiStoreException(eFiStoreExceptErr.User_MissingBasicElements, null,
                     eFiStoreExceptOperation.ProcessInputXml);
             }
 
             if (ndeElements.Name != s_Request)
             {
-                throw new FiStoreException(eFiStoreExceptErr.User_RequestParamNameUnknown, (FiscalPrinterStatus)null,
+                throw new FiStoreException(eFiStoreExceptErr.User_RequestParamNameUnknown, null,
                     eFiStoreExceptOperation.ProcessInputXml, ndeElements.Name);
             }
 
@@ -338,7 +338,7 @@ namespace Telbetec.FiStore.FiStoreProv
             // At least two children are required before any are examined.
             if (objChildNList == null || objChildNList.Count < 2)
             {
-                throw new FiStoreException(eFiStoreExceptErr.User_MissingBasicElements, (FiscalPrinterStatus)null,
+                throw new FiStoreException(eFiStoreExceptErr.User_MissingBasicElements, null,
                     eFiStoreExceptOperation.ProcessInputXml);
             }
 
@@ -369,14 +369,14 @@ namespace Telbetec.FiStore.FiStoreProv
             if (f_Device == null)
             {
                 if (f_Command == null)
-                    throw new FiStoreException(eFiStoreExceptErr.User_MissingBasicElements, (FiscalPrinterStatus)null,
+                    throw new FiStoreException(eFiStoreExceptErr.User_MissingBasicElements, null,
                         eFiStoreExceptOperation.ProcessInputXml);
-                throw new FiStoreException(eFiStoreExceptErr.User_MissingDeviceElement, (FiscalPrinterStatus)null,
+                throw new FiStoreException(eFiStoreExceptErr.User_MissingDeviceElement, null,
                     eFiStoreExceptOperation.ProcessInputXml);
             }
 
             if (f_Command == null)
-                throw new FiStoreException(eFiStoreExceptErr.User_MissingCommandElement, (FiscalPrinterStatus)null,
+                throw new FiStoreException(eFiStoreExceptErr.User_MissingCommandElement, null,
                     eFiStoreExceptOperation.ProcessInputXml);
 
         } // GetRequestParams()

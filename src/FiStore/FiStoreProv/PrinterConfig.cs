@@ -41,8 +41,7 @@ namespace Telbetec.FiStore.FiStoreProv
 		/// </summary>
 		public static bool SetConfigValue(String f_Name, String f_Value)
 		{
-			String l_sTmp = f_Name.ToUpper();
-			switch(l_sTmp)
+			switch(f_Name.ToUpper())
 			{
 				case "PRINTER_TYPE": return SetPrinterType(f_Value);
 			}

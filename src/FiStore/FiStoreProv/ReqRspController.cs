@@ -60,7 +60,7 @@ namespace Telbetec.FiStore.FiStoreProv
       CConfigFile pConfig = new CConfigFile();
       // Fails construction before any queue, thread or channel exists if the configuration cannot
       // be opened, so nothing has to be undone.
-      if (pConfig.OpenFile("#") != 0) throw new CConfigFile.DataException();
+      if (pConfig.OpenFile("#") != eFileRetVal.AllOk) throw new CConfigFile.DataException();
       pConfig.Close();
       pConfig.Dispose();
 

@@ -42,7 +42,7 @@ namespace Telbetec.FiStore.FiStoreProv
 					f_Item = new RequestResponses.PackageAdjustmentReqItem(f_Code);
 					break;
 				default:
-					throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_UnknownReqType, f_Code, 0, eFiStoreExceptOperation.CreateItem, CommandInfo.GetReqRspType(f_Code));
+					throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_UnknownReqType, f_Code, DeviceCode.Unknown, eFiStoreExceptOperation.CreateItem, CommandInfo.GetReqRspType(f_Code));
 			}
 		}
 		/// <summary>
@@ -71,12 +71,12 @@ namespace Telbetec.FiStore.FiStoreProv
 				// are sent as plain commands.
 				case "GrL":
 					if( f_bAllowGrpRequest )
-						throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_UnknownChildReqType, l_ReqCode, 0, eFiStoreExceptOperation.CreateGrpChildItem, CommandInfo.GetReqRspType(l_ReqCode));
+						throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_UnknownChildReqType, l_ReqCode, DeviceCode.Unknown, eFiStoreExceptOperation.CreateGrpChildItem, CommandInfo.GetReqRspType(l_ReqCode));
 					return new RequestResponses.SimpleReqItem(f_ReqDescriptor, f_RootData);
 				case "PAd":
 					return new RequestResponses.PackageAdjustmentReqItem(f_ReqDescriptor, f_RootData);
 			}
-			throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_UnknownReqType, l_ReqCode, 0, eFiStoreExceptOperation.CreateGrpChildItem, CommandInfo.GetReqRspType(l_ReqCode));
+			throw new FiStoreException(eFiStoreExceptErr.InvalidCfg_UnknownReqType, l_ReqCode, DeviceCode.Unknown, eFiStoreExceptOperation.CreateGrpChildItem, CommandInfo.GetReqRspType(l_ReqCode));
 		}
 		public static void CreateRspItem(ReqRspCode f_Code, out IRspItem f_Item)
 		{

@@ -176,10 +176,9 @@ namespace Telbetec.FiStore.PrinterChannel
                 if (PortName.Length < 4)
                     return PrintChannelExcept.PortParameterIncorrect;
 
-                string s = PortName.Substring(3);
                 try
                 {
-                    byte.Parse(s);
+                    byte.Parse(PortName.Substring(3));
                 }
                 catch(Exception ee)
                 {
@@ -464,7 +463,6 @@ namespace Telbetec.FiStore.PrinterChannel
         /// </summary>
         private void ServiceLoop()
         {
-            string PacketPart;
             try
             {
                 // Цикл работает бесконечно пока не закроется класс.
@@ -491,8 +489,7 @@ namespace Telbetec.FiStore.PrinterChannel
                             {
                                 // now get all the received bytes; read inside the lock, so a chunk
                                 // that Read() takes meanwhile is not appended out of order
-                                PacketPart = m_SerialPort.ReadExisting();
-                                m_ReadedPacket += PacketPart;
+                                m_ReadedPacket += m_SerialPort.ReadExisting();
                                 // A trailing "\n" marks the whole reply. The deadline is cleared
                                 // so no timeout follows a completed reply. The buffer is kept
                                 // until Read() takes it.

@@ -157,8 +157,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
           m_PrinterCommand = sPrnCmdTemplate.Replace("%l", nStartItem.ToString());
           ++nStartItem;
           --nItemCount;
-            IReqItem reqItem;
-          reqItem = new DataBlockValReqItem(this, nFirstItemTimeOut);
+          IReqItem reqItem = new DataBlockValReqItem(this, nFirstItemTimeOut);
           // Only the first block of the batch gets the extra timeout; later blocks get 0.
           nFirstItemTimeOut = 0;
           reqItem.Init(f_Node, f_Retailer);

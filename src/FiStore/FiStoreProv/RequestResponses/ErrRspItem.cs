@@ -35,9 +35,8 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         }
         else
         {
-          Type   ExceptTp = f_ErrorException.GetType();
           // Matched by full type name, so subclasses of XmlException fall to Unexpected.
-          switch (ExceptTp.FullName)
+          switch (f_ErrorException.GetType().FullName)
           {
             case "System.Xml.XmlException":
               m_nErrorCode = (int)eFiStoreExceptErr.XmlParse;

@@ -59,25 +59,25 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         {
             if (f_Node == null) return false;
             if (f_Retailer == null)
-                throw new FiStoreException(eFiStoreExceptErr.NullArgumentRetailer, (FiscalPrinterStatus)null,
+                throw new FiStoreException(eFiStoreExceptErr.NullArgumentRetailer, null,
                     eFiStoreExceptOperation.ProcessChildNode);
             // With an encapsulating name set, each child must be that element holding exactly one
             // node, which is processed instead.
             if (!String.IsNullOrEmpty(m_EncapsuleName))
             {
                 if (f_Node.Name != m_EncapsuleName)
-                    throw new FiStoreException(eFiStoreExceptErr.InvalidEncapsule, (FiscalPrinterStatus)null,
+                    throw new FiStoreException(eFiStoreExceptErr.InvalidEncapsule, null,
                         eFiStoreExceptOperation.ProcessChildNode, f_Node.Name, m_EncapsuleName);
                 if (f_Node.ChildNodes.Count > 1)
-                    throw new FiStoreException(eFiStoreExceptErr.InvalidEncapsuleMoreNodes, (FiscalPrinterStatus)null,
+                    throw new FiStoreException(eFiStoreExceptErr.InvalidEncapsuleMoreNodes, null,
                         eFiStoreExceptOperation.ProcessChildNode, f_Node.ChildNodes.Count.ToString());
                 if (f_Node.ChildNodes.Count < 1)
-                    throw new FiStoreException(eFiStoreExceptErr.InvalidEncapsuleMoreNodes, (FiscalPrinterStatus)null,
+                    throw new FiStoreException(eFiStoreExceptErr.InvalidEncapsuleMoreNodes, null,
                         eFiStoreExceptOperation.ProcessChildNode);
                 f_Node = f_Node.FirstChild;
             }
             if (m_ChildrenList == null)
-                throw new FiStoreException(eFiStoreExceptErr.InvalidChildNode, (FiscalPrinterStatus)null,
+                throw new FiStoreException(eFiStoreExceptErr.InvalidChildNode, null,
                     eFiStoreExceptOperation.ProcessChildNode, f_Node.Name);
             for (int i = 0; i < m_ChildrenList.Length; i++)
             {
@@ -88,7 +88,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                     IReqItem Child = ReqRspFactory.CreateGrpChildReqItem(m_ChildrenList[i], m_AttrValues, false);
                     Child.Init(f_Node, f_Retailer);
                     if(!f_Retailer.AddNewReqItem(Child))
-                        throw new FiStoreException(eFiStoreExceptErr.RetailerAddError, (FiscalPrinterStatus)null,
+                        throw new FiStoreException(eFiStoreExceptErr.RetailerAddError, null,
                             eFiStoreExceptOperation.ProcessChildNode);
                     return true;
                 }
@@ -99,7 +99,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                     return true;
                 }
             }
-            throw new FiStoreException(eFiStoreExceptErr.InvalidChildNode, (FiscalPrinterStatus)null,
+            throw new FiStoreException(eFiStoreExceptErr.InvalidChildNode, null,
                 eFiStoreExceptOperation.ProcessChildNode, f_Node.Name);
         }
 

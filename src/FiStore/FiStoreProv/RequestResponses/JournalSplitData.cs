@@ -19,7 +19,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
     static JournalSplitData()
     {
       CConfigFile cfg = new CConfigFile();
-      if (cfg.OpenFile("Defs\\JournalTypeDef") == 0)
+      if (cfg.OpenFile("Defs\\JournalTypeDef") == eFileRetVal.AllOk)
       {
         cfg.ReadWholeStr(out s_JrnName);
       }

@@ -135,10 +135,10 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         /// </summary>
         private void ProcessDataFile(string f_FileName)
         {
-            Telbetec.Utils.CConfigFile configFile = new Telbetec.Utils.CConfigFile();
+            CConfigFile configFile = new CConfigFile();
             try
             {
-                if ((int)configFile.OpenFile("Req\\" + f_FileName) == 0)
+                if (configFile.OpenFile("Req\\" + f_FileName) == eFileRetVal.AllOk)
                 {
                     string[] aryConfigLines;
                     configFile.ReadWholeArray(out aryConfigLines);

@@ -83,7 +83,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
     
     public virtual void SetErrorItem(IRspItem f_RspItem)
     {
-      throw new FiStoreException(eFiStoreExceptErr.InitRspError, (FiscalPrinterStatus)null, eFiStoreExceptOperation.ProcessFP_Rsp);
+      throw new FiStoreException(eFiStoreExceptErr.InitRspError, null, eFiStoreExceptOperation.ProcessFP_Rsp);
     }
 
 

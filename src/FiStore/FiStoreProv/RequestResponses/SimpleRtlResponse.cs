@@ -94,7 +94,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
 		{
 			// Out-of-range or negative indexes throw rather than returning null.
 			if (f_nIndex < 0 || m_RspItems == null || f_nIndex >= m_RspItems.Count) {
-				throw new FiStoreException(eFiStoreExceptErr.Internal_InvalidParam, (FiscalPrinterStatus)null,
+				throw new FiStoreException(eFiStoreExceptErr.Internal_InvalidParam, null,
 					eFiStoreExceptOperation.GetRspItem, "nIndex", f_nIndex.ToString());
 			}
 			return m_RspItems[f_nIndex];
@@ -124,7 +124,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                 }
             }
 
-            XmlNode cmdNode, devNode;
+            XmlNode cmdNode;
             // Relies on the template having the command node first and the device node right after
             // it.
             cmdNode = respelem.DocumentElement.FirstChild;

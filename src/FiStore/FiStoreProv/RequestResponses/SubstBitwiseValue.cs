@@ -41,9 +41,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                 if ((nBitwise & int.Parse(m_ProtocolValues[i])) != 0)
                     sValueBuilder += m_XmlValues[i] + ';';
             }
-            string sRes = sValueBuilder;
-            sRes = sRes.TrimEnd(';');
-            return sRes;
+            return sValueBuilder.TrimEnd(';');
         }
 
         #endregion

@@ -30,10 +30,9 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
             CConfigFile fileCfg = new CConfigFile();
             try
             {
-                int nRet = (int)fileCfg.OpenFile("Subst\\" + f_FileName);
                 // If the file cannot be opened both arrays stay null and every lookup returns
                 // null.
-                if (nRet != 0)
+                if (fileCfg.OpenFile("Subst\\" + f_FileName) != eFileRetVal.AllOk)
                     return;
                 string[] saLines;
                 fileCfg.ReadWholeArray(out saLines);
@@ -75,7 +74,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
             finally
             {
                 fileCfg.Close();
-                ((IDisposable)fileCfg).Dispose();
+                fileCfg.Dispose();
             }
         }
 

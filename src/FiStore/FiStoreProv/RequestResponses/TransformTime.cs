@@ -79,7 +79,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       }
       catch
       {
-        throw new FiStoreException(eFiStoreExceptErr.TransformXmlValueError, (FiscalPrinterStatus)null, eFiStoreExceptOperation.TransformXmlValue,
+        throw new FiStoreException(eFiStoreExceptErr.TransformXmlValueError, null, eFiStoreExceptOperation.TransformXmlValue,
           f_XmlValue, f_XmlElementName, "TransformTime");
       }
     }
