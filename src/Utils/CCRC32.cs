@@ -21,7 +21,7 @@ namespace Telbetec.Utils
 		/// <param name="dwInNum">Original integer.</param>
 		/// <param name="byReversCount">Number of lower bytes to Revers.</param>
 		/// <returns>Integer changed.</returns>
-		private static uint ReverseBites(uint dwInNum, byte byReversCount)
+		private static uint ReverseBits(uint dwInNum, byte byReversCount)
 		{
 			uint dwOutNum = 0;
 
@@ -49,13 +49,13 @@ namespace Telbetec.Utils
 
 			for(uint dwByteNum = 0; dwByteNum <= 0xFF; dwByteNum++)
 			{
-				adwTable[dwByteNum] = ReverseBites(dwByteNum, 8) << 24;
+				adwTable[dwByteNum] = ReverseBits(dwByteNum, 8) << 24;
 				for (byte byBitNum = 0; byBitNum < 8; byBitNum++)
 				{
 					adwTable[dwByteNum] = (adwTable[dwByteNum] << 1) ^
 							( ((adwTable[dwByteNum] & 0x80000000) != 0) ? dwPolynomial : 0 );
 				}
-				adwTable[dwByteNum] = ReverseBites(adwTable[dwByteNum], 32);
+				adwTable[dwByteNum] = ReverseBits(adwTable[dwByteNum], 32);
 			}
 			s_adwTable = adwTable;
 		}

@@ -326,7 +326,7 @@ namespace Telbetec.Utils
 		/// <returns>CRC32 calculated.</returns>
 		protected static uint CalculateCRC32()
 		{
-			CCRC32 xCCCRC32Obj = new CCRC32();
+			CCRC32 crc32 = new CCRC32();
 
 			int iConstBlokLen = 10 * 0x400;
 
@@ -335,11 +335,11 @@ namespace Telbetec.Utils
 			do
 			{
 				DataBlock = ReadBytes(iConstBlokLen);
-				xCCCRC32Obj.CalculateDataBlock(DataBlock);
+				crc32.CalculateDataBlock(DataBlock);
 			}
 			while (DataBlock.Length == iConstBlokLen);
 
-			return xCCCRC32Obj.GetCRC32Value();
+			return crc32.GetCRC32Value();
 		}
 		#endregion
 

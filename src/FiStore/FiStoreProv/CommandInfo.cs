@@ -51,11 +51,11 @@ namespace Telbetec.FiStore.FiStoreProv
             try
             {
                 // Load definitions
-                Utils.CConfigFile autmFile = new Utils.CConfigFile();
-                autmFile.OpenFile("Defs\\Defs");
+                Utils.CConfigFile configFile = new Utils.CConfigFile();
+                configFile.OpenFile("Defs\\Defs");
                 string [] rgData;
-                autmFile.ReadWholeArray(out rgData);
-                autmFile.Close();
+                configFile.ReadWholeArray(out rgData);
+                configFile.Close();
 
                 s_rgCmndName = new string[rgData.Length];
                 s_rgId = new ReqRspCode[rgData.Length];
@@ -91,9 +91,9 @@ namespace Telbetec.FiStore.FiStoreProv
                 }
                 s_nCmdsCount = nCmdsCount;
 
-                autmFile.OpenFile("Defs\\Cfg");
-                autmFile.ReadWholeArray(out rgData);
-                autmFile.Close();
+                configFile.OpenFile("Defs\\Cfg");
+                configFile.ReadWholeArray(out rgData);
+                configFile.Close();
 
                 foreach (string kData in rgData)
                 {

@@ -33,9 +33,9 @@ namespace Telbetec.FiStore.FiStoreProv
 			{
 				lock(m_EventList)
 				{
-					ComPortEventType cmdInx = m_EventList[0];
+					ComPortEventType firstEvent = m_EventList[0];
 					m_EventList.RemoveAt(0);
-					return cmdInx;
+					return firstEvent;
 				}
 			}
 		}

@@ -165,16 +165,16 @@ namespace Telbetec.FiStore.FiStoreProv
       finally
       {
         // send shutting down notification
-        string FreedNotif;
+        string ShutdownNtf;
         // The shutdown notice is read when it is needed rather than cached. If the file is missing
-        // or empty, FreedNotif stays null and no station is told.
+        // or empty, ShutdownNtf stays null and no station is told.
         CConfigFile pConfig = new CConfigFile();
         pConfig.OpenFile("Defs\\ShutdownNotif.xml");
-        pConfig.ReadWholeStr(out FreedNotif);
+        pConfig.ReadWholeStr(out ShutdownNtf);
         pConfig.Close();
         pConfig.Dispose();
 
-        if (FreedNotif != null)
+        if (ShutdownNtf != null)
         {
           if (m_ServiceList!=null)
           while(m_ServiceList.Count>0)
@@ -183,7 +183,7 @@ namespace Telbetec.FiStore.FiStoreProv
             try{
               // Each station gets its own try, so one failed send does not stop the notices to the
               // rest.
-              SendResponse(FreedNotif, pService.ServicePoint);
+              SendResponse(ShutdownNtf, pService.ServicePoint);
             }catch{}
             try
             {
@@ -729,10 +729,10 @@ namespace Telbetec.FiStore.FiStoreProv
         m_FPrn.Abort();
         return false;
       }
-      PrintChannelExcept printChanellState = m_PrinterChannel.Write(req, reqLen);
+      PrintChannelExcept writeState = m_PrinterChannel.Write(req, reqLen);
       // Every result except Ok follows the same steps. The port is closed, the holder gets an
       // error or the released notice, the printer is marked failed, and the claim is broken.
-      switch (printChanellState)
+      switch (writeState)
       {
         case PrintChannelExcept.Success:
           return true;

@@ -53,8 +53,8 @@ namespace Telbetec.FiStore.FiStoreProv
 		public static IReqItem CreateGrpChildReqItem(String f_ReqDescriptor, String[] f_RootData, bool f_bAllowGrpRequest)
 		{
 			if( f_ReqDescriptor == null ) throw new FiStoreException(eFiStoreExceptErr.NoClassDescriptor, null, eFiStoreExceptOperation.CreateItem);
-			String[] l_RootData = f_ReqDescriptor.Split(':');
-			ReqRspCode l_ReqCode = (ReqRspCode)int.Parse(l_RootData[1]);
+			String[] l_DescriptorParts = f_ReqDescriptor.Split(':');
+			ReqRspCode l_ReqCode = (ReqRspCode)int.Parse(l_DescriptorParts[1]);
 			if( l_ReqCode == ReqRspCode.None ) throw new FiStoreException(eFiStoreExceptErr.InvalidReqDescriptor, null, eFiStoreExceptOperation.CreateItem, f_ReqDescriptor);
 			switch(CommandInfo.GetReqRspType(l_ReqCode))
 			{

@@ -48,10 +48,10 @@ namespace Telbetec.FiStore.FiStoreProv
         /// </summary>
         int IRemPosNote.NotifyEvent(ChanEventType Event, object ServicePoint)
         {
-            EventIdent event1 = new EventIdent();
-            event1.EventType = Event;
-            event1.EventServicePoint = ServicePoint;
-            lock (m_EventList) m_EventList.Add(event1);
+            EventIdent newEvent = new EventIdent();
+            newEvent.EventType = Event;
+            newEvent.EventServicePoint = ServicePoint;
+            lock (m_EventList) m_EventList.Add(newEvent);
             if (base.NotifyEvent())
                 return 0;
             return 1;

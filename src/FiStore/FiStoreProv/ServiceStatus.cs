@@ -13,7 +13,7 @@ namespace Telbetec.FiStore.FiStoreProv
     static IDeviceState s_DeviceState = null;
     static bool s_bBroken=false;
 
-    DateTime m_LastAcivity;
+    DateTime m_LastActivity;
     object m_ServicePoint;
     int m_nSchemaVersion;
     string m_PosId;
@@ -125,7 +125,7 @@ namespace Telbetec.FiStore.FiStoreProv
     { get{ return m_OperatorId; } }
 
     internal void SetActive()
-    { m_LastAcivity = System.DateTime.Now; }
+    { m_LastActivity = System.DateTime.Now; }
 
     internal object ServicePoint
     { get{ return m_ServicePoint ; } }

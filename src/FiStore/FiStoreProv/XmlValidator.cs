@@ -293,22 +293,22 @@ namespace Telbetec.FiStore.FiStoreProv
             xmlDoc.LoadXml(f_ReqXmlStr);
 
 			// Searched in the raw string, not in the parsed document.
-			int f_pos = f_ReqXmlStr.IndexOf("<Request");
-            if (f_pos < 0)
+			int nPos = f_ReqXmlStr.IndexOf("<Request");
+            if (nPos < 0)
             {
                 throw new FiStoreException(eFiStoreExceptErr.User_MissingRequestElement, null, eFiStoreExceptOperation.ProcessingXml);
             }
 
 			// First chars must be "<" and last chars must be ">" !
-			int f_posClosing = f_ReqXmlStr.IndexOf('>', f_pos);
-			int f_length = f_posClosing - f_pos + 1;
-            if (f_posClosing < 0)
+			int nPosClosing = f_ReqXmlStr.IndexOf('>', nPos);
+			int nLength = nPosClosing - nPos + 1;
+            if (nPosClosing < 0)
             {
                 throw new FiStoreException(eFiStoreExceptErr.User_MissingRequestElement, null, eFiStoreExceptOperation.ProcessingXml);
             }
 
             //get wanted substring
-			string f_substr = f_ReqXmlStr.Substring(f_pos, f_length);
+			string startTag = f_ReqXmlStr.Substring(nPos, nLength);
 			string toinsert = "";
 
 			{
@@ -316,26 +316,26 @@ namespace Telbetec.FiStore.FiStoreProv
 				// contained, so line numbers in the text stay aligned.
 				int nnl = 0; // number of new lines
 
-				while (f_substr.Contains("\r") || f_substr.Contains("\n"))
+				while (startTag.Contains("\r") || startTag.Contains("\n"))
 				{
 					nnl++;
-					int tmppos = f_substr.IndexOf("\r\n");
+					int tmppos = startTag.IndexOf("\r\n");
 					if (tmppos > 0)
 					{
-						f_substr = f_substr.Remove(tmppos, 2);
+						startTag = startTag.Remove(tmppos, 2);
 					}
-					else if ((tmppos = f_substr.IndexOf("\n")) > 0 || (tmppos = f_substr.IndexOf("\r")) > 0)
-						f_substr = f_substr.Remove(tmppos, 1);
+					else if ((tmppos = startTag.IndexOf("\n")) > 0 || (tmppos = startTag.IndexOf("\r")) > 0)
+						startTag = startTag.Remove(tmppos, 1);
 				}
 
 				toinsert = new string('\n', nnl);
 			}
 
             //remove substring from string on valid position
-			f_ReqXmlStr = f_ReqXmlStr.Remove(f_pos, f_length);
+			f_ReqXmlStr = f_ReqXmlStr.Remove(nPos, nLength);
 
 			//insert valid substring
-			f_ReqXmlStr = f_ReqXmlStr.Insert(f_pos, @"<Request xmlns=""http://www.telbetec.sk/retail/namespace"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xsi:schemaLocation=""http://www.telbetec.sk/retail/namespace FisRetail.xsd"">"+ toinsert);
+			f_ReqXmlStr = f_ReqXmlStr.Insert(nPos, @"<Request xmlns=""http://www.telbetec.sk/retail/namespace"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xsi:schemaLocation=""http://www.telbetec.sk/retail/namespace FisRetail.xsd"">"+ toinsert);
 			// The rewritten text is the document that is cleaned, validated and returned.
             xmlDoc.LoadXml(f_ReqXmlStr);
 

@@ -553,8 +553,8 @@ namespace Telbetec.FiStore.PrinterChannel
         /// </summary>
         static private bool ComPortExists(string f_PortName)
         {
-            string[] f_SerialPorts = SerialPort.GetPortNames();
-            foreach (string CommPortName in f_SerialPorts)
+            string[] serialPorts = SerialPort.GetPortNames();
+            foreach (string CommPortName in serialPorts)
             {
                 if (string.IsNullOrEmpty(CommPortName)) continue;
 
@@ -572,16 +572,16 @@ namespace Telbetec.FiStore.PrinterChannel
         /// <returns>Serial Port error</returns>
         private bool IsSerialPortError()
         {
-            bool f_Res = false;
+            bool bRes = false;
 
             lock (m_LockState)
             {
                 // Перевірка, чи існує зарегистрований порт.
                 if ((string.IsNullOrEmpty(m_PortName)))
-                    f_Res = false;
+                    bRes = false;
                 else if (ComPortExists(m_PortName))
                     // СОМ-Порт присутній в списку портів
-                    f_Res = false;
+                    bRes = false;
                 else
                 {
                     // The port has vanished, so a pending reply can never arrive. Report it as a
@@ -593,7 +593,7 @@ namespace Telbetec.FiStore.PrinterChannel
 
                     if (m_SerialPort == null)
                     {
-                        f_Res = true;
+                        bRes = true;
                     }
                     else 
                     {
@@ -603,11 +603,11 @@ namespace Telbetec.FiStore.PrinterChannel
                         if (!SafePortClose("IsSerialPortError(COM_PORT_LIST_TEST)"))
                             m_SerialPort = new SerialPort();
 
-                        f_Res = true;
+                        bRes = true;
                     }
                 }
             }
-            return f_Res;
+            return bRes;
         }
 
         /// <summary>
@@ -627,7 +627,7 @@ namespace Telbetec.FiStore.PrinterChannel
                 m_MyLog.ConnectionError(m_SerialPort, ee);
             }
 
-            bool f_Result = false;
+            bool bFailed = false;
 
             Stream stream = m_SerialPort.BaseStream;
 
@@ -642,7 +642,7 @@ namespace Telbetec.FiStore.PrinterChannel
                 }
                 catch (Exception ee)
                 {
-                    f_Result = true;
+                    bFailed = true;
                     LastException = ee;
                     m_MyLog.ConnectionError(m_SerialPort, ee);
                 }
@@ -653,7 +653,7 @@ namespace Telbetec.FiStore.PrinterChannel
                 }
                 catch (Exception ee)
                 {
-                    f_Result = true;
+                    bFailed = true;
                     LastException = ee;
                     m_MyLog.ConnectionError(m_SerialPort, ee);
                 }
@@ -665,7 +665,7 @@ namespace Telbetec.FiStore.PrinterChannel
             }
             catch (Exception ee)
             {
-                f_Result = true;
+                bFailed = true;
 
                 LastException = ee;
                 m_MyLog.ConnectionError(m_SerialPort, ee);
@@ -677,7 +677,7 @@ namespace Telbetec.FiStore.PrinterChannel
 
             m_TimeOutTicks = 0;
 
-            return (!f_Result);
+            return (!bFailed);
         }
         #endregion
 

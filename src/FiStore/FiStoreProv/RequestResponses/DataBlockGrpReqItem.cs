@@ -16,7 +16,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
     private Int32 m_nTotalCountPos = -1;
     private Int32 m_nStartItemVal = -1;
     private Int32 m_nTotalCountVal = -1;
-    private Int32 m_nJournalTranformType = -1;
+    private Int32 m_nJournalTypePos = -1;
 
     public DataBlockGrpReqItem(ReqRspCode f_Code)
       : base(f_Code)
@@ -122,31 +122,31 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       // The journal type attribute is swapped for its protocol value only while the commands are
       // built, and is put back in the finally block, also when building fails.
       string sOrigJrnType = null;
-      if ((m_nJournalTranformType >= 0) && (m_nJournalTranformType < m_AttrValues.Length))
+      if ((m_nJournalTypePos >= 0) && (m_nJournalTypePos < m_AttrValues.Length))
       {
-        sOrigJrnType = m_AttrValues[m_nJournalTranformType];
+        sOrigJrnType = m_AttrValues[m_nJournalTypePos];
         ITransformValue jrnTypeTransform = new SubstituteValue("JournalProtocolVal", SubstituteValue.eSubstType.UnknownNull);
-        m_AttrValues[m_nJournalTranformType] = jrnTypeTransform.GetProtocolValue(sOrigJrnType, null);
+        m_AttrValues[m_nJournalTypePos] = jrnTypeTransform.GetProtocolValue(sOrigJrnType, null);
       }
       try
       {
-        StringBuilder m_PrnCmdTemplate = new StringBuilder(250);
-        m_PrnCmdTemplate.Append(m_PrnCmdName);
-        m_PrnCmdTemplate.Append("\t");
-        m_PrnCmdTemplate.Append(c_FiscalPrnRqst);
-        m_PrnCmdTemplate.Append("\t");
-        m_PrnCmdTemplate.Append(m_PrinterCommandTemplate);
-        m_PrnCmdTemplate.Append("\n");
+        StringBuilder cmdBuilder = new StringBuilder(250);
+        cmdBuilder.Append(m_PrnCmdName);
+        cmdBuilder.Append("\t");
+        cmdBuilder.Append(c_FiscalPrnRqst);
+        cmdBuilder.Append("\t");
+        cmdBuilder.Append(m_PrinterCommandTemplate);
+        cmdBuilder.Append("\n");
         if (m_AttrValues != null)
         {
           // Placeholders run from the highest number down, so "%10" is replaced before "%1" can
           // eat its prefix; with three values, %3, %2 and %1 are replaced in that order.
           for (int i = m_AttrValues.Length; i > 0; --i)
           {
-            m_PrnCmdTemplate.Replace("%" + i.ToString(), m_AttrValues[i - 1]);
+            cmdBuilder.Replace("%" + i.ToString(), m_AttrValues[i - 1]);
           }
         }
-        String sPrnCmdTemplate = m_PrnCmdTemplate.ToString();
+        String sPrnCmdTemplate = cmdBuilder.ToString();
         // The extra timeout depends on the first block index, e.g. a base of 1000 and an index
         // factor of 10 with start 5 give 1050.
         Int32 nFirstItemTimeOut = GetFirstItemTimeOut(nStartItem);
@@ -173,7 +173,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         m_PrinterCommand = null;
         if (sOrigJrnType != null)
         {
-          m_AttrValues[m_nJournalTranformType] = sOrigJrnType;
+          m_AttrValues[m_nJournalTypePos] = sOrigJrnType;
         }
       }
     }
@@ -216,7 +216,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
           return DecodeNum(Data[1], out m_nTotalCountPos);
         // Unlike the other positions, this one is a 0-based index into m_AttrValues.
         case "JournalTypePos":
-          return DecodeNum(Data[1], out m_nJournalTranformType);
+          return DecodeNum(Data[1], out m_nJournalTypePos);
         case "StartItemVal":
           return DecodeNum(Data[1], out m_nStartItemVal);
         case "CountItemVal":

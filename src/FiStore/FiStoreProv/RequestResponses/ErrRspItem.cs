@@ -536,7 +536,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
               AttrNode.InnerText = InnerTextValue;
 
 							// generate attributes, if any
-							while (m_SplitValues[j].GetDataAttriubutes(out AttrName, out InnerTextValue))
+							while (m_SplitValues[j].GetDataAttributes(out AttrName, out InnerTextValue))
 							{
 								XmlAttribute Attribute = f_SrcDoc.CreateAttribute(AttrName);
 								Attribute.Value = InnerTextValue;

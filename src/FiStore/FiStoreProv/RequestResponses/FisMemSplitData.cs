@@ -36,7 +36,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       return false;
     }
 
-    bool ISplitRcvData.GetDataAttriubutes(out string f_DataHeader, out string f_DataValue)
+    bool ISplitRcvData.GetDataAttributes(out string f_DataHeader, out string f_DataValue)
     {
       f_DataHeader = null;
       f_DataValue = null;

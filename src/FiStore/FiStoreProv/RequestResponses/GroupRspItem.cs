@@ -68,7 +68,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
 		/// SimpleDataRspItem; otherwise the factory builds the response, e.g. code 20103 matches
 		/// "PrintRecItem:20103:...".
 		/// </summary>
-		protected virtual IRspItem GetRequest(IReqItem f_ReqItem)
+		protected virtual IRspItem GetChildResponse(IReqItem f_ReqItem)
 		{
 			if (m_ChildrenList != null)
 			{
@@ -97,7 +97,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
 		/// </summary>
 		public override void Init(string f_Message, IReqItem f_ReqItem)
 		{
-			IRspItem iRsp = GetRequest(f_ReqItem);
+			IRspItem iRsp = GetChildResponse(f_ReqItem);
 			
 			iRsp.Init(f_Message, f_ReqItem);
 			
@@ -139,21 +139,21 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
 			{
 				if (m_RspList[i] != null && m_RspList[i].ContainsData == true)
 				{
-					XmlNode docE;
+					XmlNode parentNode;
 					// With an Encapsule name, each child that has data gets its own wrapper
 					// element, even if its FillXml returns no node.
 					if (m_EncapsuleName != null && m_EncapsuleName != "")
 					{
-						docE = f_SrcDoc.CreateElement(m_EncapsuleName, ns);
-						f_Node.AppendChild(docE);
+						parentNode = f_SrcDoc.CreateElement(m_EncapsuleName, ns);
+						f_Node.AppendChild(parentNode);
 					}
 					else
-						docE = f_Node;
+						parentNode = f_Node;
 					
 					XmlNode rspNode;
 					m_RspList[i].FillXml(f_SrcDoc, out rspNode);
 					if (rspNode != null)
-						docE.AppendChild(rspNode);
+						parentNode.AppendChild(rspNode);
 				}
 			}
 		}

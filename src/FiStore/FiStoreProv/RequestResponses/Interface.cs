@@ -58,7 +58,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
 		/// <param name="f_DataHeader">need for XML processing - type of field</param>
 		/// <param name="f_DataValue">value of remained fields of node</param>
 		/// <returns></returns>
-		bool GetDataAttriubutes(out string f_DataHeader, out string f_DataValue);
+		bool GetDataAttributes(out string f_DataHeader, out string f_DataValue);
 		
 		/// <summary>
 		/// the method modifies a result XML node

@@ -77,7 +77,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       {
         case eJrnDecState.StartSplitTextJournal:
           // The first two characters are kept as flags and given back later as an attribute by
-          // GetDataAttriubutes.
+          // GetDataAttributes.
           m_LineFlags = f_DataString.Substring(0, 2);
           f_DataValue = f_DataString.Substring(2);
           f_DataHeader = m_DataHeader;
@@ -110,7 +110,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
       return false;
     }
 
-    bool ISplitRcvData.GetDataAttriubutes(out string f_DataHeader, out string f_DataValue)
+    bool ISplitRcvData.GetDataAttributes(out string f_DataHeader, out string f_DataValue)
     {
       switch (m_JrnDecState)
       {
@@ -282,12 +282,12 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
           {
             continue;
           }
-          XmlNode xmlDaTtem = f_SrcDoc.CreateElement(sElemLnHead, sNameSpace);
+          XmlNode xmlDataItem = f_SrcDoc.CreateElement(sElemLnHead, sNameSpace);
           if (!String.IsNullOrEmpty(sVal))
           {
-            xmlDaTtem.InnerText = sVal;
+            xmlDataItem.InnerText = sVal;
           }
-          xmlLine.AppendChild(xmlDaTtem);
+          xmlLine.AppendChild(xmlDataItem);
         }
         m_JrnDecState = eJrnDecState.Finished;
       }

@@ -505,19 +505,19 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         {
             if (f_Pos < 0)
                 return;
-            int f_Index;
+            int nIndex;
             if (f_Pos < m_AttrNames.Length)
-                f_Index = f_Pos;
+                nIndex = f_Pos;
             else
-                f_Index = m_AttrNames.Length - 1;
-            if (m_TransformValues != null && m_TransformValues[f_Index] != null)
-                f_Value = m_TransformValues[f_Index].GetProtocolValue(f_Value, f_XmlElementName);
+                nIndex = m_AttrNames.Length - 1;
+            if (m_TransformValues != null && m_TransformValues[nIndex] != null)
+                f_Value = m_TransformValues[nIndex].GetProtocolValue(f_Value, f_XmlElementName);
 
             try
             {
                 // For an Or position with an earlier value, the two are combined as a bitwise OR
                 // of integers; non-numeric input keeps the new value.
-                if (m_OrValues != null && m_OrValues[f_Index] == true && m_AttrValues[f_Pos] != null)
+                if (m_OrValues != null && m_OrValues[nIndex] == true && m_AttrValues[f_Pos] != null)
                     f_Value = (int.Parse(m_AttrValues[f_Pos]) | int.Parse(f_Value)).ToString();
             }
             catch { }
@@ -569,9 +569,9 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         {
             if (f_Node == null)
             {
-                int f_Pos = FindItemName(@"#text");
-                if (f_Pos < 0) return false;
-                SetValue(f_Pos, "", @"#text");
+                int nTextPos = FindItemName(@"#text");
+                if (nTextPos < 0) return false;
+                SetValue(nTextPos, "", @"#text");
                 return true;
             }
 			if (f_Node.Attributes != null)

@@ -102,8 +102,8 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
 
 		public virtual void FillResponse(out string f_RspDocument)
 		{
-            XmlDocument respelem = new XmlDocument();
-            respelem.LoadXml(TxtRsp.XmlRspTemplate);
+            XmlDocument respDoc = new XmlDocument();
+            respDoc.LoadXml(TxtRsp.XmlRspTemplate);
             int nCount;
 
             int nErrCode = 0;
@@ -127,7 +127,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
             XmlNode cmdNode;
             // Relies on the template having the command node first and the device node right after
             // it.
-            cmdNode = respelem.DocumentElement.FirstChild;
+            cmdNode = respDoc.DocumentElement.FirstChild;
             string sCommand = CommandInfo.GetCommandName(ResponseCode);
             if (sCommand != null)
             {
@@ -140,21 +140,21 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                 // Without a known command name the command node is dropped, so the device node
                 // becomes the first child.
                 cmdNode.ParentNode.RemoveChild(cmdNode);
-                cmdNode = respelem.DocumentElement.FirstChild;
+                cmdNode = respDoc.DocumentElement.FirstChild;
             }
 
             cmdNode.InnerXml = m_DeviceType.ToString();
-            cmdNode.ParentNode.AppendChild(TxtRsp.GetXmlErrorDesc(nErrCode, errExcept, nErrReqPos, nChildErrPos, respelem));
+            cmdNode.ParentNode.AppendChild(TxtRsp.GetXmlErrorDesc(nErrCode, errExcept, nErrReqPos, nChildErrPos, respDoc));
 
             for (nCount = 0; nCount < m_RspItems.Count; nCount++)
             {
                 if (m_RspItems[nCount].ContainsData)
                 {
                     XmlNode respnode;
-                    m_RspItems[nCount].FillXml(respelem, out respnode);
+                    m_RspItems[nCount].FillXml(respDoc, out respnode);
                     // Data nodes go to the second child of the document, not the root element, so
                     // the template layout must keep that order.
-                    respelem.ChildNodes[1].AppendChild(respnode);
+                    respDoc.ChildNodes[1].AppendChild(respnode);
                 }
             }
 
@@ -162,10 +162,10 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
             {
                 StringBuilder respxml = new StringBuilder();
 
-                using (XmlTextWriter writer1 = new XmlTextWriter(new StringWriter(respxml)))
+                using (XmlTextWriter writer = new XmlTextWriter(new StringWriter(respxml)))
                 {
-                    writer1.Formatting = Formatting.Indented;
-                    respelem.Save(writer1);
+                    writer.Formatting = Formatting.Indented;
+                    respDoc.Save(writer);
                 }
 
                 // The writer targets a string and declares utf-16; the header is rewritten to
@@ -175,7 +175,7 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
             }
             catch
             {
-                f_RspDocument = respelem.OuterXml;
+                f_RspDocument = respDoc.OuterXml;
             }
 		} // FillResponse()
 

@@ -36,10 +36,10 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
                     return;
                 string[] saLines;
                 fileCfg.ReadWholeArray(out saLines);
-                int nLenght = saLines.Length;
-                m_ProtocolValues = new string[nLenght];
-                m_XmlValues = new string[nLenght];
-                for (int i = 0; i < nLenght; i++)
+                int nLength = saLines.Length;
+                m_ProtocolValues = new string[nLength];
+                m_XmlValues = new string[nLength];
+                for (int i = 0; i < nLength; i++)
                 {
                     // A line with more than one '=' splits into more than two parts and is
                     // ignored, leaving nulls at that index.

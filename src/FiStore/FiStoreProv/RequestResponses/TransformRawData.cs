@@ -14,32 +14,32 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
         {
           return f_XmlValue;
         }
-        StringBuilder frp = new StringBuilder(f_XmlValue.Trim());
-        int i = frp.Length;
+        StringBuilder hexDigits = new StringBuilder(f_XmlValue.Trim());
+        int i = hexDigits.Length;
         // Walks from the end so removing a character does not move the ones still to be checked;
         // e.g. " 0a:1 " becomes "0A1".
         while (i > 0)
         {
           --i;
-          switch (frp[i])
+          switch (hexDigits[i])
           {
             case 'a':
-              frp[i] = 'A';
+              hexDigits[i] = 'A';
               break;
             case 'b':
-              frp[i] = 'B';
+              hexDigits[i] = 'B';
               break;
             case 'c':
-              frp[i] = 'C';
+              hexDigits[i] = 'C';
               break;
             case 'd':
-              frp[i] = 'D';
+              hexDigits[i] = 'D';
               break;
             case 'e':
-              frp[i] = 'E';
+              hexDigits[i] = 'E';
               break;
             case 'f':
-              frp[i] = 'F';
+              hexDigits[i] = 'F';
               break;
             case '0':
             case '1':
@@ -66,11 +66,11 @@ namespace Telbetec.FiStore.FiStoreProv.RequestResponses
             case '?':
             case '@':
             default:
-              frp.Remove(i, 1);
+              hexDigits.Remove(i, 1);
               break;
           }
         }
-        return frp.ToString();
+        return hexDigits.ToString();
       }
       catch
       {
