@@ -4,7 +4,7 @@ using static Telbetec.FiStore.Tests.TestHost;
 
 namespace Telbetec.FiStore.Tests
 {
-    /// <summary>Job 21: each bad request gets an error response with its code and text.</summary>
+    /// <summary>Each bad request gets an error response with its code and text.</summary>
     public class BadRequestTests
     {
         [Theory]

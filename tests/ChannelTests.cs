@@ -14,7 +14,10 @@ using static Telbetec.FiStore.Tests.TestHost;
 
 namespace Telbetec.FiStore.Tests
 {
-    /// <summary>Jobs 20 to 24 and PrintChannel's own rules.</summary>
+    /// <summary>
+    /// A silent printer, the printer type, the deadline extension, the traffic logs and
+    /// PrintChannel's own rules.
+    /// </summary>
     public class ChannelTests : IPrintChannelNote
     {
         readonly List<Tuple<ComPortEventType, long>> m_Events = new List<Tuple<ComPortEventType, long>>();

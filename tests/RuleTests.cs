@@ -8,7 +8,7 @@ using static Telbetec.FiStore.Tests.TestHost;
 
 namespace Telbetec.FiStore.Tests
 {
-    /// <summary>The rules the printer jobs rest on: transforms, timeouts, merging and group breaks.</summary>
+    /// <summary>The rules the printer requests rest on: transforms, timeouts, merging and group breaks.</summary>
     public class RuleTests
     {
         static FiStoreException Fails(ITransformValue f_Transform, string f_Value)

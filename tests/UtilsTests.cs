@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Telbetec.FiStore.Tests
 {
-    /// <summary>The bundle reading that every job rests on.</summary>
+    /// <summary>The bundle reading that every request rests on.</summary>
     public class UtilsTests
     {
         [Fact]

@@ -5,8 +5,8 @@ using static Telbetec.FiStore.Tests.TestHost;
 
 namespace Telbetec.FiStore.Tests
 {
-    /// <summary>Jobs 10 to 19: printer requests of the station that holds the claim.</summary>
-    public class PrinterJobTests
+    /// <summary>Printer requests of the station that holds the claim.</summary>
+    public class PrinterTests
     {
         /// <summary>The printer lines after the claim.</summary>
         static string[] Lines(TestHost f_Host)

@@ -5,8 +5,8 @@ using static Telbetec.FiStore.Tests.TestHost;
 
 namespace Telbetec.FiStore.Tests
 {
-    /// <summary>Jobs 13, 17 and 18: fiscal memory, journal, display and device commands.</summary>
-    public class JournalJobTests
+    /// <summary>Fiscal memory, journal, display and device commands.</summary>
+    public class JournalTests
     {
         /// <summary>Claims the printer and prints one receipt: journal lines Header, Item, Total, End.</summary>
         static object ReceiptPrinted(TestHost f_Host)

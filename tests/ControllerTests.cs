@@ -5,8 +5,8 @@ using static Telbetec.FiStore.Tests.TestHost;
 
 namespace Telbetec.FiStore.Tests
 {
-    /// <summary>Jobs 1 to 9: what the controller answers itself.</summary>
-    public class ControllerJobTests
+    /// <summary>What the controller answers itself.</summary>
+    public class ControllerTests
     {
         [Fact]
         public void ConnectAnswersOkAndNeedsBothIds()
